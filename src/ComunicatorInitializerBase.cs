@@ -27,6 +27,18 @@ namespace ElreRo.Hub
         abstract protected string ryp9();
 
         /// <summary>
+        /// The base address: a23r() on Windows; elsewhere, with no duplex net pipes, the same
+        /// address over net.tcp on the port that App.config gives this initializer.
+        /// </summary>
+        string Address()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return a23r();
+            var port = int.Parse(System.Configuration.ConfigurationManager.AppSettings[GetType().Name + "Port"]);
+            return new UriBuilder(a23r()) { Scheme = "net.tcp", Port = port }.Uri.ToString().TrimEnd('/');
+        }
+
+        /// <summary>
         /// Returns null when the channel cannot be built or ConnectToServer fails, so callers must
         /// check for null before using the proxy.
         /// </summary>
@@ -38,7 +50,7 @@ namespace ElreRo.Hub
                 _context = new InstanceContext(client);
                 // The client address is base + "/" + endpoint name, the same pair InitServerHost
                 // registers, so the two sides meet on the same pipe.
-                var channelFactory = new DuplexChannelFactory<ISsServer>(_context, GetPipe(), new EndpointAddress(a23r() + "/" + ryp9()));
+                var channelFactory = new DuplexChannelFactory<ISsServer>(_context, GetPipe(), new EndpointAddress(Address() + "/" + ryp9()));
                 client2 = channelFactory.CreateChannel();
                 try
                 {
@@ -67,7 +79,7 @@ namespace ElreRo.Hub
             TryCatch.Exec(() =>
             {
                 _context = new InstanceContext(client);
-                var channelFactory = new DuplexChannelFactory<ISgServer>(_context, GetPipe(), new EndpointAddress(a23r() + "/" + ryp9()));
+                var channelFactory = new DuplexChannelFactory<ISgServer>(_context, GetPipe(), new EndpointAddress(Address() + "/" + ryp9()));
                 client2 = channelFactory.CreateChannel();
                 try
                 {
@@ -104,7 +116,7 @@ namespace ElreRo.Hub
             // Step 2 Create a service host.
             try
             {
-                ServiceHost serviceHost = new ServiceHost(service, new[] { new Uri(a23r()) });
+                ServiceHost serviceHost = new ServiceHost(service, new[] { new Uri(Address()) });
 
                 // Step 3 Add a service endpoint to the service host.
                 serviceHost.AddServiceEndpoint(typeof(T), GetPipe(), ryp9());
@@ -155,7 +167,7 @@ namespace ElreRo.Hub
             // Step 2 Create a service host.
             try
             {
-                ServiceHost serviceHost = new ServiceHost(type, new[] { new Uri(a23r()) });
+                ServiceHost serviceHost = new ServiceHost(type, new[] { new Uri(Address()) });
 
                 // Step 3 Add a service endpoint to the service host.
                 serviceHost.AddServiceEndpoint(type, GetPipe(), ryp9());
@@ -181,6 +193,21 @@ namespace ElreRo.Hub
         /// </summary>
         Binding GetPipe()
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                var tcpBinding = new NetTcpBinding(SecurityMode.None);
+                tcpBinding.MaxReceivedMessageSize = Int32.MaxValue;
+                tcpBinding.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
+                tcpBinding.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
+                tcpBinding.ReaderQuotas.MaxDepth = Int32.MaxValue;
+                tcpBinding.ReaderQuotas.MaxBytesPerRead = Int32.MaxValue;
+                tcpBinding.ReceiveTimeout = TimeSpan.MaxValue;
+                tcpBinding.SendTimeout = TimeSpan.MaxValue;
+                tcpBinding.OpenTimeout = TimeSpan.MaxValue;
+                tcpBinding.CloseTimeout = TimeSpan.MaxValue;
+                tcpBinding.TransactionFlow = true;
+                return tcpBinding;
+            }
             NetNamedPipeBinding pipeBinding = new NetNamedPipeBinding();
             // The quotas are raised to the maximum so large payloads, such as full infection
             // lists, are not rejected.

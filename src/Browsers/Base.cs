@@ -40,7 +40,7 @@ namespace ElreRo.Hub.Browsers
         /// Walks keys in order and returns null at the first missing key; indexing a non-object
         /// token throws, which is caught and also gives null.
         /// </summary>
-        protected JToken GetJsonObject(JObject jToken, IEnumerable<string> path)
+        protected JToken GetJsonObject(JObject jToken, params string[] path)
         {
             try
             {

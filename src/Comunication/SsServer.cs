@@ -78,7 +78,8 @@ namespace ElreRo.Hub.Comunication
         public void ConnectToServer()
         {
             FileLogger.Log(LogType.ERROR, $"SsServer.ConnectToServer start");
-            _ssClient = OperationContext.Current.GetCallbackChannel<ISsClient>();
+            // The engine host runs in this process: its request-reply calls go to it directly.
+            _ssClient = (ISsClient)ServiceService.SsClient.Instance ?? OperationContext.Current.GetCallbackChannel<ISsClient>();
             FileLogger.Log(LogType.ERROR, $"SsServer.UpdateSettings start");
             _ssClient.UpdateSettings(DbClient.Instance.GetSettings().JsonSerialize());
             FileLogger.Log(LogType.ERROR, $"SsServer.UpdateSettings end");

@@ -11,9 +11,9 @@ namespace ElreRo.Hub.Stations
     protected Dictionary<MessageType, Action<Envelope>> _actionMap;
     private StationStatus _status;
     public Station Station { get; protected set; }
-    protected LogType LogDebug;
+    protected static LogType LogDebug;
     protected LogType LogWarning = LogType.File | LogType.Service | LogType.Database;
-    protected LogType LogError = LogType.File | LogType.Service | LogType.Database | LogType.EventLog;
+    protected static LogType LogError = LogType.File | LogType.Service | LogType.Database | LogType.EventLog;
 
     public StationStatus GetStatus()
     {

@@ -1,0 +1,123 @@
+namespace ElreRo.Common.Comunication
+{
+    /// <summary>
+    /// Envelope types. The first values are fixed: the native engine sends them as ints.
+    /// </summary>
+    public enum MessageType
+    {
+        None = 0,
+        ScanedFile = 1,
+        Infection = 2,
+        EngineLog = 3,
+        Stared = 4,
+        Threat = 5,
+        ArwBlocked = 6,
+        WebBlocked = 7,
+        RequestStationStatus = 10,
+        Progress,
+        Error,
+        Exception,
+        Critical,
+        Warning,
+        Info,
+        Loger,
+        BadRequest,
+        HubMessage,
+        HubWarning,
+        Stop,
+        StopAll,
+        RestartWindows,
+        WindowsStop,
+        GuiInfo,
+        Restart,
+        StartRequest,
+        StopRequest,
+        StartRequested,
+        StopRequested,
+        StartRequestedUser,
+        POST_SCHEDULED_SCAN = StartRequestedUser,
+        StopRequestedUser,
+        StartStationRequest,
+        StopStationRequest,
+        SettingsRequired,
+        SettingsUpdated,
+        RequestHistory,
+        OnDemandFullScanResults,
+        ScanPathsReceived,
+        ScanDataResponse,
+        ProtectionStarted,
+        OperationProgress,
+        RemoveRequest,
+        RemoveResponse,
+        RemoveBigFilesRequest,
+        RemoveBigFilesResponse,
+        WhiteListAdd,
+        WhiteListRemove,
+        QuarantineListStartRequest,
+        QuarantineListStopRequest,
+        QuarantineDeleteRequest,
+        QuarantineRestoreRequest,
+        QuarantineExtractRequest,
+        DisinfectRequest,
+        DisinfectStatusRequest,
+        BrowsersCleanUp,
+        ChromeRestartRequired,
+        EngineInfoResponse,
+        UpdateProgress,
+        UpdateSuccess,
+        UpdateFailed,
+        UpdateStopped,
+        UpdateAlreadyUpToDate,
+        UpdateInstallingUpdates,
+        RequestUpdateAvailable
+    }
+
+    public enum Station
+    {
+        None,
+        GUI,
+        UI,
+        Hub,
+        HUB = Hub,
+        Service,
+        SETUP,
+        Watchdog,
+        Forwarding,
+        BrowserService,
+        DBService,
+        FolderScanStation,
+        Update,
+        RealTimeManger,
+        Browsers,
+        Quarantine,
+        BigFilesFinder,
+        Duplicates,
+        WhitelistStation,
+        RemovableDisk,
+        WebProtectionStation,
+        Updater,
+        RootKit
+    }
+
+    /// <summary>
+    /// Stopped is the idle state; Ready, READY, Idle and Waiting name the same value.
+    /// </summary>
+    public enum StationStatus
+    {
+        Stopped = 0,
+        Ready = Stopped,
+        READY = Stopped,
+        Idle = Stopped,
+        Waiting = Stopped,
+        Starting,
+        Started,
+        Running,
+        Stopping,
+        Stoping = Stopping,
+        Busy,
+        Working,
+        Processing,
+        Listening,
+        ErrorAccured
+    }
+}
