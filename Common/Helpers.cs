@@ -131,6 +131,11 @@ namespace ElreRo.Common.Extensions
             }
         }
 
+        public static string Base64Decode(this string text)
+        {
+            return string.IsNullOrEmpty(text) ? text : System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(text));
+        }
+
         public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key)
         {
             var seen = new HashSet<TKey>();

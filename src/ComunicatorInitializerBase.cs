@@ -201,10 +201,13 @@ namespace ElreRo.Hub
                 tcpBinding.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
                 tcpBinding.ReaderQuotas.MaxDepth = Int32.MaxValue;
                 tcpBinding.ReaderQuotas.MaxBytesPerRead = Int32.MaxValue;
-                tcpBinding.ReceiveTimeout = TimeSpan.MaxValue;
-                tcpBinding.SendTimeout = TimeSpan.MaxValue;
-                tcpBinding.OpenTimeout = TimeSpan.MaxValue;
-                tcpBinding.CloseTimeout = TimeSpan.MaxValue;
+                // Sockets take their timeouts in int milliseconds: the longest they take stands in
+                // for TimeSpan.MaxValue.
+                var longest = TimeSpan.FromMilliseconds(Int32.MaxValue);
+                tcpBinding.ReceiveTimeout = longest;
+                tcpBinding.SendTimeout = longest;
+                tcpBinding.OpenTimeout = longest;
+                tcpBinding.CloseTimeout = longest;
                 tcpBinding.TransactionFlow = true;
                 return tcpBinding;
             }

@@ -42,7 +42,8 @@ public class FileCounterTests : IDisposable
     }
 
     bool Done(Envelope e) => e.Type == MessageType.RequestStationStatus && e.StationStatus == StationStatus.Stopped;
-    bool Found(Envelope e) => e.StationStatus == StationStatus.Stopping && e.GetData<HashSet<CcFile>>() != null;
+    bool Found(Envelope e) => e.Type == MessageType.RequestStationStatus && e.StationStatus == StationStatus.Stopping
+        && e.GetData<HashSet<CcFile>>() != null;
 
     [Fact]
     public void BigFilesFinder_FindsRemovesAndRefusesSecondStart()

@@ -25,7 +25,7 @@ namespace ElreRo.Common.Database
         DbClient()
         {
             Directory.CreateDirectory(Constants.DataPath);
-            _connectionString = $"Data Source={Path.Combine(Constants.DataPath, "hub.db")}";
+            _connectionString = $"Data Source={Path.Combine(Constants.DataPath, "hub.db")};Enlist=False";
             Execute(@"CREATE TABLE IF NOT EXISTS Settings (Id INTEGER PRIMARY KEY, Json TEXT NOT NULL);
                       CREATE TABLE IF NOT EXISTS History (Id INTEGER PRIMARY KEY AUTOINCREMENT, ScanDate TEXT, Json TEXT NOT NULL);
                       CREATE TABLE IF NOT EXISTS WhiteList (Id TEXT PRIMARY KEY, Path TEXT NOT NULL, Remote INTEGER NOT NULL);");

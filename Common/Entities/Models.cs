@@ -287,13 +287,4 @@ namespace ElreRo.Common.Entities
         public string FilePath { get; set; }
     }
 
-    public class AppUpdateModel
-    {
-        public string Version { get; set; }
-    }
-
-    public class AppUpdateEnvelopeModel
-    {
-        public AppUpdateModel Update { get; set; }
-    }
 }
