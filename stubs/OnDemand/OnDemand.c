@@ -1137,7 +1137,8 @@ EXPORT int GetInfo(char *buf, int len) {
 
 /* ================================================================== definitions update */
 
-/* Source: <basePath>/UpdateSource/{version,definitions.txt}; target: <basePath>/<version>/ via <version>.tmp/. */
+/* basePath is the download folder, currentPath the current engine folder. Source: UpdateSource/{version,definitions.txt}
+   beside the download folder; staged in <basePath>/<version>.tmp/, then moved beside the current engine as <version>/. */
 static struct { pthread_mutex_t mu; char *base, *cur; int type; volatile int stop; int64_t total, done; } upd = { .mu = PTHREAD_MUTEX_INITIALIZER };
 
 EXPORT void SetUpdateSettings(int type) { upd.type = type; }
@@ -1172,21 +1173,25 @@ static long highest_version(const char *base) {
 EXPORT int UpdateEngineSimple(void) {
 	pthread_mutex_lock(&upd.mu);
 	upd.stop = 0, upd.total = upd.done = 0;
-	char *base = xstrdup(upd.base);
+	char *base = xstrdup(upd.base ? upd.base : ""), *eng = xstrdup(upd.cur ? upd.cur : ""), *root = NULL;
 	pthread_mutex_unlock(&upd.mu);
-	size_t bl = strlen(base);
+	size_t bl = strlen(base), el = strlen(eng);
 	while (bl > 1 && base[bl - 1] == '/') base[--bl] = 0;
-	char *src = pjoin(base, "UpdateSource"), *vf = pjoin(src, "version"), *sdef = pjoin(src, "definitions.txt"), *tmp = NULL, *fin = NULL, *tdef = NULL;
-	FILE *f = *base ? fopen(vf, "re") : NULL;
+	while (el > 1 && eng[el - 1] == '/') eng[--el] = 0;
+	if (strrchr(eng, '/')) *strrchr(eng, '/') = 0; else *eng = 0;
+	root = xstrdup(base);
+	if (strrchr(root, '/')) *strrchr(root, '/') = 0;
+	char *src = pjoin(root, "UpdateSource"), *vf = pjoin(src, "version"), *sdef = pjoin(src, "definitions.txt"), *tmp = NULL, *fin = NULL, *tdef = NULL;
+	FILE *f = *base && *eng ? fopen(vf, "re") : NULL;
 	long ver = 0, have;
 	int rc = -1;
 	struct stat st;
 	if (f && fscanf(f, "%ld", &ver) != 1) ver = 0;
 	if (f) fclose(f);
 	if (ver <= 0 || stat(sdef, &st) || !S_ISREG(st.st_mode) || access(sdef, R_OK)) elog("update source missing or unreadable: %s", src);
-	else if (ver <= (have = highest_version(base))) rc = 2, elog("definitions up to date (source %ld, installed %ld)", ver, have);
+	else if (ver <= (have = highest_version(eng))) rc = 2, elog("definitions up to date (source %ld, installed %ld)", ver, have);
 	else {
-		tmp = xasprintf("%s/%ld.tmp", base, ver), fin = xasprintf("%s/%ld", base, ver), tdef = pjoin(tmp, "definitions.txt");
+		tmp = xasprintf("%s/%ld.tmp", base, ver), fin = xasprintf("%s/%ld", eng, ver), tdef = pjoin(tmp, "definitions.txt");
 		rmtree(tmp);
 		__atomic_store_n(&upd.total, (int64_t)st.st_size, __ATOMIC_RELEASE);
 		rc = mkdirs(tmp) ? -1 : copy_file(sdef, tdef, &upd.done, &upd.stop);
@@ -1194,6 +1199,6 @@ EXPORT int UpdateEngineSimple(void) {
 		if (rc) rmtree(tmp);
 		elog(rc == 0 ? "definitions updated to version %ld" : rc == -2 ? "definitions update %ld stopped" : "definitions update %ld failed", ver);
 	}
-	free(base), free(src), free(vf), free(sdef), free(tmp), free(fin), free(tdef);
+	free(base), free(eng), free(root), free(src), free(vf), free(sdef), free(tmp), free(fin), free(tdef);
 	return rc;
 }
