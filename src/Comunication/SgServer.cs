@@ -73,7 +73,8 @@ namespace ElreRo.Hub.Comunication
                     new WhitelistStation(),
                     new RemovableDiskStation(),
                     gateWayStation,
-                    new AppUpdateStation()
+                    new AppUpdateStation(),
+                    new RootKitStation()
                 };
 
                 _stations.ForEach(s => s.SetReportAction(SendEnvelopeToGui));
