@@ -29,13 +29,6 @@ public class DiskTests
 
     static T Data<T>(Envelope e) { try { return e.GetData<T>(); } catch { return default(T); } }
 
-    static void AutoScan(bool on)
-    {
-        var settings = DbClient.Instance.GetSettings();
-        settings.ScanRemovableDisks = on;
-        DbClient.Instance.SaveSettings(settings);
-    }
-
     /// <summary>A disk made aside and moved into the mount folder, so that it appears with its files.</summary>
     static string MakeDisk(int cleanFiles = 0, long bigFile = 0)
     {
@@ -56,6 +49,10 @@ public class DiskTests
     void Inserted(string disk) => _hub.WaitFor(e => e.Sender == Station.RemovableDisk
         && Data<RemovableDiskResponse>(e) is RemovableDiskResponse r && r.Action == RemovableDiskAction.Insert && r.DiskPath == disk);
 
+    /// <summary>The GUI side answers an inserted disk with the custom scan of its path.</summary>
+    static void Scan(string disk) => Hub.Send(Station.FolderScanStation, MessageType.StartRequestedUser,
+        new OnDemandModel { ScanType = OndemandScanType.Custom, Paths = { disk } });
+
     OnDemandResponse ScanResults() => _hub.WaitFor(e => e.Sender == Station.FolderScanStation && e.StationStatus == StationStatus.Stopping
         && Data<OnDemandResponse>(e)?.Progres == 100).GetData<OnDemandResponse>();
 
@@ -72,12 +69,9 @@ public class DiskTests
     [Fact]
     public void InsertedDiskIsScanned()
     {
-        AutoScan(true);
         var disk = MakeDisk(2);
         Inserted(disk);
-        var start = _hub.WaitFor(e => e.Sender == Station.RemovableDisk && e.Type == MessageType.StartRequestedUser);
-        Assert.Equal(Station.FolderScanStation, start.Receiver);
-        Assert.Equal(new[] { disk }, start.GetData<OnDemandModel>().Paths);
+        Scan(disk);
         var results = ScanResults();
         Assert.Equal(Path.Combine(disk, "bad.txt"), Assert.Single(results.InfectedFiles).Path);
         Assert.Equal(OndemandScanType.Custom, results.ScanType);
@@ -97,9 +91,8 @@ public class DiskTests
     }
 
     [Fact]
-    public void NoAutoScanSettingOnlyReportsAndStopRequestStopsWatching()
+    public void StopRequestStopsWatching()
     {
-        AutoScan(false);
         var stopped = new RemovableDiskStation();
         var reports = new List<Envelope>();
         stopped.SetReportAction(reports.Add);
@@ -107,7 +100,7 @@ public class DiskTests
         Assert.Equal(StationStatus.Ready, Assert.Single(reports).StationStatus);
         var disk = MakeDisk();
         Inserted(disk);
-        Assert.DoesNotContain(During(4), e => e.Type == MessageType.StartRequestedUser || e.Sender == Station.FolderScanStation);
+        During(3);
         Assert.Single(reports); // the stopped watchers saw nothing
         Directory.Delete(disk, true);
     }
@@ -115,9 +108,9 @@ public class DiskTests
     [Fact]
     public void DiskRemovedMidScanEndsTheScan()
     {
-        AutoScan(true);
         var disk = MakeDisk(100, 4L << 30);
         Inserted(disk);
+        Scan(disk);
         _hub.WaitFor(e => e.Sender == Station.FolderScanStation && e.StationStatus == StationStatus.Started);
         var removed = DateTime.Now;
         Directory.Delete(disk, true);

@@ -44,7 +44,6 @@ namespace ElreRo.Common.Entities
         public bool WebProtectionEnabled { get; set; }
         public bool WebProtectionProtectEmails { get; set; }
         public bool ScheduledScanEnabled { get; set; }
-        public bool ScanRemovableDisks { get; set; } // an inserted removable disk is scanned (RemovableDiskStation)
         public OnDemandModel ScheduledScan { get; set; } = new OnDemandModel();
         public string EnginePath { get; set; }
         public UpdateType AppUpdateType { get; set; }

@@ -4,8 +4,6 @@ namespace ElreRo.Hub.Stations
     using ElreRo.Common.Comunication;
     using ElreRo.Common.Comunication.Enums;
     using ElreRo.Common.Comunication.Response;
-    using ElreRo.Common.Database;
-    using ElreRo.Common.Entities;
     using ElreRo.Common.Logs;
     using System;
     using System.ComponentModel;
@@ -151,15 +149,6 @@ namespace ElreRo.Hub.Stations
             FileLogger.Log(LogError, $"{Station}:ReportRemovableAction:{response.DiskPath}  {response.Action}");
 
             Report(this.GetEnvelopeBase(response));
-
-            // When the settings ask for it, an inserted disk gets the on-demand station's custom scan of its path,
-            // sent through the hub as DbStation sends its notices (SgServer hands an envelope to its receiver station).
-            if (action == RemovableDiskAction.Insert && DbClient.Instance.GetSettings().ScanRemovableDisks)
-            {
-                var scan = this.GetEnvelopeBase(new OnDemandModel { ScanType = OndemandScanType.Custom, Paths = { logicalDiskLetter } }, MessageType.StartRequestedUser);
-                scan.Receiver = Station.FolderScanStation;
-                Report(scan);
-            }
         }
 
         /// <summary>
