@@ -19,7 +19,10 @@ namespace ElreRo.Hub.Comunication
         /// </summary>
         [OperationContract(IsOneWay = false)]
         bool Ondemand_CheckIsWhiteListed(string data, bool remote);
-        [OperationContract(IsOneWay = true)]
+        /// <summary>
+        /// Request-reply, so every record has reached the station when the list request returns.
+        /// </summary>
+        [OperationContract(IsOneWay = false)]
         void Quarantine_QuarFileRegistrator(string message);
         [OperationContract(IsOneWay = true)]
         void RealTime_DebugMesegesRegistratorAction(int msgType, string message);
