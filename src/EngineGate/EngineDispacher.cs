@@ -221,7 +221,7 @@ namespace ElreRo.Hub.EngineGate
                     task.Status = EngineTaskStatus.Finished;
                     break;
                 case EngineTaskType.QuarantineAdd:
-                    task.Result0 = (int)EngineGate.Shared.QuarantineAdd((string)task.Param0, (string)task.Param1);
+                    task.Result0 = EngineGate.Shared.QuarantineAdd((string)task.Param0, (string)task.Param1);
                     task.Status = EngineTaskStatus.Finished;
                     break;
                 case EngineTaskType.QuarantineAskForQuarantinedFiles:

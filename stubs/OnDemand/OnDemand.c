@@ -33,7 +33,7 @@ typedef void (*quar_cb_t)(const char *quarFile);
 
 /* MessageType values shared with the hub; QuarStatus values returned by AddToQuarantine. */
 enum { MT_NONE = 0, MT_SCANNED = 1, MT_INFECTION = 2, MT_LOG = 3, MT_STARTED = 4, MT_THREAT = 5, MT_WEB = 7 };
-enum { Q_OK = 0, Q_FAILED = 2, Q_NOTEXIST = 3 };
+enum { Q_OK = 0, Q_QUARANTINED = 1, Q_FAILED = 2, Q_NOTEXIST = 3 };
 
 /* ================================================================== helpers */
 
@@ -496,7 +496,7 @@ static int quar_add_one(const char *folder, const char *path, const char *threat
 	return rc;
 }
 
-/* 0 OKED, 3 NotExist when a file is missing, 2 Failed otherwise. */
+/* 1 Quarantined when every file was moved, 3 NotExist when a file is missing, 2 Failed otherwise. */
 EXPORT int AddToQuarantine(const uint16_t *quarFolder, const char *joinedPaths, const uint16_t *joinedThreatNames) {
 	char *folder = bstr(quarFolder), *names = bstr(joinedThreatNames);
 	strlist pl = split(joinedPaths, ';'), nl = split(names, ';');
@@ -510,7 +510,7 @@ EXPORT int AddToQuarantine(const uint16_t *quarFolder, const char *joinedPaths, 
 	pthread_mutex_unlock(&g_quar_mu);
 	sl_free(&pl), sl_free(&nl);
 	free(folder), free(names);
-	return rc;
+	return rc == Q_OK ? Q_QUARANTINED : rc;
 }
 
 EXPORT void ExposeQuarFileDelegate(void *cb) { __atomic_store_n(&g_quar_cb, (quar_cb_t)cb, __ATOMIC_RELEASE); }
