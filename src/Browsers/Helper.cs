@@ -9,6 +9,14 @@ namespace ElreRo.Hub.Browsers
 {
     static class Helper
     {
+        /// <summary>
+        /// Two levels above Public\Pictures, the folder holding the users' profiles. Mono has no
+        /// CommonPictures (empty); there it is the folder holding this user's home (/home, or / for /root).
+        /// </summary>
+        static string ProfilesRoot => Environment.GetFolderPath(Environment.SpecialFolder.CommonPictures) is var pictures && pictures.Length > 0
+            ? Path.GetDirectoryName(Path.GetDirectoryName(pictures))
+            : Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+
         public static string GetUsersLocalAppData(string currentUser)
         {
             try
@@ -16,13 +24,13 @@ namespace ElreRo.Hub.Browsers
                 string username = currentUser.Split('\\').Last();
                 // Two levels above Public\Pictures is taken as the profiles root, for example
                 // C:\Users\Public\Pictures gives C:\Users.
-                string diskLetter = Path.GetDirectoryName(Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.CommonPictures)));
+                string diskLetter = ProfilesRoot;
                 string correctPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 string envPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 // Takes the current user's path relative to the profile, for example
                 // C:\Users\a\AppData\Local gives AppData\Local, and reuses it under the target
                 // user's name.
-                var subPath = correctPath.Replace(envPath, "").Trim('\\');
+                var subPath = correctPath.Replace(envPath, "").Trim(Path.DirectorySeparatorChar);
                 return Path.Combine(diskLetter, username, subPath);
             }
             catch(Exception ex)
@@ -37,11 +45,11 @@ namespace ElreRo.Hub.Browsers
             try
             {
                 string username = currentUser.Split('\\').Last();
-                string diskLetter = Path.GetDirectoryName(Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.CommonPictures)));
+                string diskLetter = ProfilesRoot;
                 string correctPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string envPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 // Same approach using Roaming, for example AppData\Roaming.
-                var subPath = correctPath.Replace(envPath, "").Trim('\\');
+                var subPath = correctPath.Replace(envPath, "").Trim(Path.DirectorySeparatorChar);
                 return Path.Combine(diskLetter, username, subPath);
             }
             catch(Exception ex)
