@@ -81,7 +81,9 @@ namespace ElreRo.Hub.Browsers.Notifications
             if (!CheckDbTableExists(dbPath, tableName))
                 return;
 
-            using (var sqLiteConn = new SQLiteConnection("URI=file:" + dbPath))
+            // Enlist=False here and below: under Mono the WCF transport leaves an ambient
+            // transaction on its threads, which would keep these changes uncommitted.
+            using (var sqLiteConn = new SQLiteConnection("URI=file:" + dbPath + ";Enlist=False"))
             {
                 sqLiteConn.Open();
                 var ids = selected.SelectMany(m => m.Ids);
@@ -131,7 +133,7 @@ namespace ElreRo.Hub.Browsers.Notifications
                 const string tableName = "moz_perms";
                 if (!CheckDbTableExists(dbPath, tableName))
                     return;
-                using (var sqLiteConn = new SQLiteConnection("URI=file:" + dbPath))
+                using (var sqLiteConn = new SQLiteConnection("URI=file:" + dbPath + ";Enlist=False"))
                 {
                     sqLiteConn.Open();
                     using (var command = new SQLiteCommand($"SELECT origin, id FROM {tableName}; ", sqLiteConn))
@@ -166,7 +168,7 @@ namespace ElreRo.Hub.Browsers.Notifications
         {
             return TryCatch.Exec(() =>
             {
-                using (var sqLiteConn = new SQLiteConnection("URI=file:" + dbPath))
+                using (var sqLiteConn = new SQLiteConnection("URI=file:" + dbPath + ";Enlist=False"))
                 {
                     sqLiteConn.Open();
                     using (var command = new SQLiteCommand("SELECT name FROM sqlite_master WHERE type='table' AND name=@name; ", sqLiteConn))
