@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -106,10 +107,12 @@ namespace ElreRo.Hub.FileCounter
             // Runs after each folder; adds that folder's count before moving on, so the running
             // total never counts a folder twice.
             _filesCount += _fileCounter.getFileCount();
-            if ((_foldersToCount?.Count??0)>0)
+            // Stop may clear the list meanwhile: the next folder is taken off before it starts.
+            var next = _foldersToCount?.FirstOrDefault();
+            if (next != null)
             {                
-                _bw.RunWorkerAsync(_foldersToCount[0]);
-                _foldersToCount.RemoveAt(0);
+                _foldersToCount.Remove(next);
+                _bw.RunWorkerAsync(next);
                 return;
             }
 
