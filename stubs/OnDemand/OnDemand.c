@@ -32,7 +32,7 @@ typedef int (*block_cb_t)(const char *processPath, const char *accessPath);
 typedef void (*quar_cb_t)(const char *quarFile);
 
 /* MessageType values shared with the hub; QuarStatus values returned by AddToQuarantine. */
-enum { MT_NONE = 0, MT_SCANNED = 1, MT_INFECTION = 2, MT_LOG = 3, MT_STARTED = 4, MT_THREAT = 5, MT_WEB = 7 };
+enum { MT_NONE = 0, MT_SCANNED = 1, MT_INFECTION = 2, MT_LOG = 3, MT_STARTED = 4, MT_THREAT = 5, MT_WEB = 7, MT_WEB_STARTED = 8 };
 enum { Q_OK = 0, Q_FAILED = 2, Q_NOTEXIST = 3 };
 
 /* ================================================================== helpers */
@@ -657,6 +657,7 @@ static struct {
 	struct { char *path; int pid; } wc[WCACHE];     /* writers seen while a file was being written */
 } rt = { .mu = PTHREAD_MUTEX_INITIALIZER, .ifd = -1, .scan_enabled = 1 };
 static pthread_mutex_t g_rt_ctl = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t g_rt_cv = PTHREAD_COND_INITIALIZER; /* broadcast when real time unloads */
 
 static void rt_add_tree(const char *dir, int depth) {
 	if (depth > 64 || rt.nw > 8192) return;
@@ -845,7 +846,7 @@ EXPORT void OnAccessRegisterDelegate(void *cb) { pthread_mutex_lock(&rt.mu); rt.
 EXPORT void OnDemandIsWihiteListedDelegate(void *cb) { pthread_mutex_lock(&rt.mu); rt.wl = (wl_cb_t)cb; pthread_mutex_unlock(&rt.mu); }
 EXPORT void BlockProcessDelegate(void *cb) { pthread_mutex_lock(&rt.mu); rt.block = (block_cb_t)cb; pthread_mutex_unlock(&rt.mu); }
 
-/* Starts the watcher and sends Stared (4); returns 0, nonzero on failure. basePath ("\??\"-prefixed) is not needed. */
+/* Starts the watcher and sends Stared (4); as the engine's call, blocks until UnloadRtEngine, then returns 0; nonzero when it cannot start. basePath ("\??\"-prefixed) is not needed. */
 EXPORT int StartRealTimeWithArw(const uint16_t *basePath, const uint16_t *enginePath, const uint16_t *quarPath, const uint16_t *quarFolder) {
 	(void)basePath, (void)quarPath, (void)quarFolder;
 	char *ep = bstr(enginePath);
@@ -855,6 +856,7 @@ EXPORT int StartRealTimeWithArw(const uint16_t *basePath, const uint16_t *engine
 	rt.engine_path = ep;
 	pthread_mutex_unlock(&rt.mu);
 	int r = rt_start();
+	while (r == 0 && rt.loaded) pthread_cond_wait(&g_rt_cv, &g_rt_ctl);
 	pthread_mutex_unlock(&g_rt_ctl);
 	return r;
 }
@@ -865,12 +867,14 @@ EXPORT void UnloadRtEngine(void) {
 	rt.loaded = 0;
 	defs_set(&rt.defs, NULL);
 	elog("real time stopped");
+	pthread_cond_broadcast(&g_rt_cv);
 	pthread_mutex_unlock(&g_rt_ctl);
 }
 
 EXPORT void FastRestart(void) {
 	pthread_mutex_lock(&g_rt_ctl);
 	if (rt.loaded) rt_start();
+	pthread_cond_broadcast(&g_rt_cv);
 	pthread_mutex_unlock(&g_rt_ctl);
 }
 
@@ -887,12 +891,13 @@ static struct {
 	pthread_mutex_t mu;
 	strlist ignored;
 	defs_t *defs;
-	int running, queued;
+	int running, queued, notice; /* notice: ProtectionStarted (8) not yet taken by GetInfo */
 	volatile int gen; /* bumped on stop: the accept loop and open relays end */
 	pthread_t th;
 	refusal *head, *tail;
 } web = { .mu = PTHREAD_MUTEX_INITIALIZER };
 static pthread_mutex_t g_web_ctl = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t g_web_cv = PTHREAD_COND_INITIALIZER; /* broadcast when the proxy stops */
 
 /* Executable of the local process owning the client end of socket c, via /proc/net/tcp (best effort). */
 static void web_client_exe(int c, char *out, size_t cap) {
@@ -1085,14 +1090,15 @@ EXPORT void SetWEBSettings(const uint16_t *dci, const uint16_t *url, const uint1
 	sl_free(&old);
 }
 
-/* Loads HOST lines and starts the proxy (or only reloads when running); nonzero when the port cannot be bound. */
+/* Loads HOST lines and starts the proxy (or only reloads when running); as the engine's call, a start blocks until
+ * StopWEBEngine, then returns 0; nonzero when the port cannot be bound. */
 EXPORT int StartWEBEngine(const uint16_t *enginePath, const uint16_t *basePath) {
 	(void)basePath;
 	char *ep = bstr(enginePath);
 	defs_set(&web.defs, defs_load(ep));
 	free(ep);
 	pthread_mutex_lock(&g_web_ctl);
-	int rc = 0, one = 1;
+	int rc = 0, one = 1, mine = !web.running;
 	const char *ps = getenv("ELRERO_WEB_PROXY_PORT");
 	int port = ps && atoi(ps) > 0 && atoi(ps) < 65536 ? atoi(ps) : 8899;
 	int lfd = web.running ? -1 : socket(AF_INET, SOCK_STREAM | SOCK_CLOEXEC, 0);
@@ -1103,7 +1109,8 @@ EXPORT int StartWEBEngine(const uint16_t *enginePath, const uint16_t *basePath) 
 		if (lfd >= 0) close(lfd);
 		rc = 1;
 	} else if (pthread_create(&web.th, NULL, web_accept, (void *)(intptr_t)lfd)) close(lfd), rc = 2;
-	else web.running = 1, elog("web protection proxy on 127.0.0.1:%d", port);
+	else web.running = 1, __atomic_store_n(&web.notice, 1, __ATOMIC_RELEASE), elog("web protection proxy on 127.0.0.1:%d", port);
+	while (mine && rc == 0 && web.running) pthread_cond_wait(&g_web_cv, &g_web_ctl);
 	pthread_mutex_unlock(&g_web_ctl);
 	return rc;
 }
@@ -1115,12 +1122,15 @@ EXPORT void StopWEBEngine(void) {
 		pthread_join(web.th, NULL);
 		web.running = 0;
 		elog("web protection stopped");
+		pthread_cond_broadcast(&g_web_cv);
 	}
 	pthread_mutex_unlock(&g_web_ctl);
 }
 
-/* Pops one refusal into buf (UTF-8, at most len-1 bytes) and returns 7 WebBlocked; 0 None when nothing is queued. */
+/* After a start, "started" and 8 ProtectionStarted once; then pops one refusal into buf (UTF-8, at most len-1 bytes)
+ * and returns 7 WebBlocked; 0 None when nothing is queued. */
 EXPORT int GetInfo(char *buf, int len) {
+	if (__atomic_exchange_n(&web.notice, 0, __ATOMIC_ACQ_REL)) return buf && len > 0 ? snprintf(buf, len, "started") : 0, MT_WEB_STARTED;
 	pthread_mutex_lock(&web.mu);
 	refusal *r = web.head;
 	if (r && !(web.head = r->next)) web.tail = NULL;
