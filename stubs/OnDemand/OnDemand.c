@@ -89,6 +89,7 @@ typedef struct { char **v; int n; } strlist;
 
 static void sl_addn(strlist *l, const char *s, size_t n) { l->v = chk(realloc(l->v, sizeof(char *) * (l->n + 1))), l->v[l->n++] = chk(strndup(s, n)); }
 static void sl_add(strlist *l, const char *s) { sl_addn(l, s, strlen(s)); }
+static long highest_version(const char *base);
 static void sl_free(strlist *l) { for (int i = 0; i < l->n; i++) free(l->v[i]); free(l->v), l->v = NULL, l->n = 0; }
 
 /* Split on sep; blanks around items are trimmed and empty items skipped. */
@@ -356,7 +357,7 @@ EXPORT void InitScan(const uint16_t *sdk, const uint16_t *url, const uint16_t *e
 	free(ep);
 }
 
-/* Both free the definitions; the next scan reloads them from the engine folder given to InitScan. */
+/* Both free the definitions; the next scan reloads them from the newest version folder beside the one given to InitScan. */
 EXPORT void CleanUp(void) { defs_set(&g_scan_defs, NULL); }
 EXPORT void UninitializeScanner(void) { defs_set(&g_scan_defs, NULL); }
 EXPORT void SetMesageRegisterDelegate(void *cb) { __atomic_store_n(&g_log_cb, (msg_cb_t)cb, __ATOMIC_RELEASE); }
@@ -378,6 +379,16 @@ EXPORT void *CreateScanner(void *msg, void *wl, int smartScan, int scanArchives,
 EXPORT void DestroyScanner(void *h) { free(h); }
 EXPORT void Stop(void *h) { if (h) __atomic_store_n(&((scanner_t *)h)->stop, 1, __ATOMIC_RELEASE); }
 
+/* The newest numbered folder beside engine folder ep (updates add them there), else ep; a new string. */
+static char *newest_engine(const char *ep) {
+	char *dir = xstrdup(ep), *sl, *r;
+	for (size_t n = strlen(dir); n > 1 && dir[n - 1] == '/';) dir[--n] = 0;
+	long v = (sl = strrchr(dir, '/')) ? (*sl = 0, highest_version(dir)) : 0;
+	r = v > 0 ? xasprintf("%s/%ld", dir, v) : xstrdup(ep);
+	free(dir);
+	return r;
+}
+
 /* Synchronous: paths is ';'-joined files and folders; "" and "<System>" scan nothing here. */
 EXPORT void Start(void *h, const char *paths) {
 	scanner_t *s = h;
@@ -386,7 +397,7 @@ EXPORT void Start(void *h, const char *paths) {
 	defs_t *d = defs_ref(&g_scan_defs);
 	if (!d) {
 		pthread_mutex_lock(&g_cfg_mu);
-		char *ep = xstrdup(g_engine_path);
+		char *ep = newest_engine(g_engine_path);
 		pthread_mutex_unlock(&g_cfg_mu);
 		defs_t *nd = defs_load(ep);
 		free(ep);
@@ -1207,6 +1218,7 @@ EXPORT int UpdateEngineSimple(void) {
 		rc = mkdirs(tmp) ? -1 : copy_file(sdef, tdef, &upd.done, &upd.stop);
 		if (rc == 0) rmtree(fin), rc = rename(tmp, fin) ? -1 : 0;
 		if (rc) rmtree(tmp);
+		else defs_set(&g_scan_defs, NULL); /* the next scan loads the new version */
 		elog(rc == 0 ? "definitions updated to version %ld" : rc == -2 ? "definitions update %ld stopped" : "definitions update %ld failed", ver);
 	}
 	free(base), free(eng), free(root), free(src), free(vf), free(sdef), free(tmp), free(fin), free(tdef);
