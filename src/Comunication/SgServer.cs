@@ -282,7 +282,7 @@ namespace ElreRo.Hub.Comunication
         {
             lock (canStartLock)
             {
-                var statuses = new[] { StationStatus.Stopped, StationStatus.ErrorAccured };
+                var statuses = new[] { StationStatus.Stopped, StationStatus.ErrorAccured, StationStatus.Running, StationStatus.Listening, StationStatus.Processing };
                 foreach (var station in _stations)
                 {
                     if (!statuses.Contains(station.GetStatus()))
