@@ -354,6 +354,7 @@ namespace ElreRo.Hub.Stations
 
       private void deleteDirectory(string path)
       {
+         TryCatch.Exec(() => { if (Directory.Exists(path)) Directory.Delete(path, true); });
       }
 
       #endregion
