@@ -38,6 +38,8 @@ public class Hub
         SgServer = new SgServer(() => { });
         new SgComunicatorInitializer().InitServerHost<ISgServer>(SgServer);
         new SgClient().EnvelopeReceived += (s, e) => Received.Add(e);
+        // The engine's real time and web protection starts block until stopped: stopped here so the runner can unload.
+        AppDomain.CurrentDomain.DomainUnload += (s, e) => { ElreRo.Hub.EngineGate.EngineGate.UnloadRtEngine(); ElreRo.Hub.EngineGate.EngineGate.StopWEBEngine(); };
     }
 
     public static void Send(Station receiver, MessageType type, object data = null)
