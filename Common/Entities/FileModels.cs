@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 
 namespace ElreRo.Common.Entities
@@ -76,11 +75,7 @@ namespace ElreRo.Common.Entities
         {
             try
             {
-                using (var sha = SHA256.Create())
-                using (var stream = new FileStream(FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16))
-                {
-                    return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
-                }
+                return Encryptors.EncryptorHelper.GetFile256Hash(FullPath);
             }
             catch (Exception ex)
             {

@@ -18,7 +18,7 @@ namespace ElreRo.Common.Encryptors
         public static string GetFile256Hash(string path)
         {
             using (var sha = SHA256.Create())
-            using (var stream = File.OpenRead(path))
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16))
             {
                 return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
             }
