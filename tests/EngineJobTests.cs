@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -47,21 +48,56 @@ public class EngineJobTests
 
     static string[] Paths(IEnumerable<ScanedItem> items) => items.Select(i => i.Path).OrderBy(p => p).ToArray();
 
+    /// <summary>
+    /// A stop while the engine reads big files (each infected at its end), then a tree of 7 files (two infected in
+    /// different subfolders, a third in a whitelisted one) five times in a row, then 3,000 small files with 20 infected.
+    /// </summary>
     [Fact]
-    public void CustomScanReportsProgressInfectionsAndHistory()
+    public void CustomScanReportsProgressInfectionsHistoryAndStops()
     {
-        var dir = Folder(3, "a.exe", "b.doc");
+        var big = Folder(0);
+        for (var i = 0; i < 12; i++)
+            using (var file = File.Create(Path.Combine(big, $"big{i}.bin")))
+            {
+                file.SetLength(1L << 30);
+                file.Position = file.Length;
+                file.Write(System.Text.Encoding.ASCII.GetBytes("ELRERO-TEST-INFECTED-FILE"), 0, 25);
+            }
+        Start(OndemandScanType.Custom, big);
+        _hub.WaitFor(e => Scan(e, MessageType.Loger, StationStatus.Started));
+        var watch = Stopwatch.StartNew();
+        Hub.Send(Station.FolderScanStation, MessageType.StopRequestedUser);
+        Assert.True(Finished().InfectedFiles.Count < 12);
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
+
+        var dir = Folder(2);
+        Directory.Move(Folder(1, "a.exe"), Path.Combine(dir, "a"));
+        Directory.Move(Folder(1, "b.doc"), Path.Combine(dir, "a", "b"));
+        Directory.Move(Folder(0, "w.exe"), Path.Combine(dir, "wl"));
+        DbClient.Instance.AddToWhiteList(new HashSet<WhiteListItem> { new WhiteListItem { Path = Path.Combine(dir, "wl") } });
+        DbClient.Instance.Update();
+        var expected = new[] { Path.Combine(dir, "a", "a.exe"), Path.Combine(dir, "a", "b", "b.doc") };
         Start(OndemandScanType.Custom, dir);
         var progress = _hub.WaitFor(e => Scan(e, MessageType.RequestStationStatus, StationStatus.Started) && e.SerializedData != null).GetData<OnDemandResponse>();
         Assert.True(progress.ItemsScaned > 0);
         var result = Finished();
-        var expected = new[] { Path.Combine(dir, "a.exe"), Path.Combine(dir, "b.doc") };
         Assert.Equal(expected, Paths(result.InfectedFiles));
         Assert.All(result.InfectedFiles, i => Assert.Equal("ElreRo.Test.Infected", i.ThreatName));
         Hub.Send(Station.DBService, MessageType.OnDemandFullScanResults);
         var history = _hub.WaitFor(e => e.Type == MessageType.OnDemandFullScanResults).GetData<HistoryModel>();
         Assert.Equal(expected, Paths(history.ThreatsOnLastScan));
         Assert.Equal(new[] { dir }, history.Paths);
+        for (var i = 0; i < 4; i++)
+        {
+            Start(OndemandScanType.Custom, dir);
+            Assert.Equal(expected, Paths(Finished().InfectedFiles));
+        }
+
+        var many = Folder(2980, Enumerable.Range(0, 20).Select(i => $"m{i}.exe").ToArray());
+        watch.Restart();
+        Start(OndemandScanType.Custom, many);
+        Assert.Equal(20, Finished().InfectedFiles.Count);
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(90));
     }
 
     [Theory]
@@ -160,26 +196,6 @@ public class EngineJobTests
         Disinfect(MessageType.DisinfectRequest, new[] { ScanedItem.Parse("1|1|1|0|ElreRo.Test.Infected|" + file) });
         Assert.False(File.Exists(file));
         Assert.DoesNotContain(QuarantineList(), q => q.SweepedPath == file);
-    }
-
-    [Fact]
-    public void WhitelistedInfectedFileIsNotReported()
-    {
-        var dir = Folder(1, "w.exe");
-        DbClient.Instance.AddToWhiteList(new HashSet<WhiteListItem> { new WhiteListItem { Path = dir } });
-        DbClient.Instance.Update();
-        Start(OndemandScanType.Custom, dir);
-        Assert.Empty(Finished().InfectedFiles);
-    }
-
-    [Fact]
-    public void StopPartWayEndsTheScanWithAReport()
-    {
-        var dir = Folder(0, Enumerable.Range(0, 60).Select(i => $"z{i}.exe").ToArray());
-        Start(OndemandScanType.Custom, dir);
-        _hub.WaitFor(e => Scan(e, MessageType.Loger, StationStatus.Started));
-        Hub.Send(Station.FolderScanStation, MessageType.StopRequestedUser);
-        Assert.True(Finished().InfectedFiles.Count < 60);
     }
 
     [Fact]

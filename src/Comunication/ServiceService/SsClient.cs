@@ -63,6 +63,14 @@ namespace ElreRo.Hub.Comunication.ServiceService
         private void Init()
         {
             if (server != null) return;
+            // Off Windows the hub runs this engine host in its own process: the calls reach SsServer
+            // directly, as SsServer reaches this instance, and not through Mono's channel.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT && SsServer.Instance != null)
+            {
+                server = SsServer.Instance;
+                server.ConnectToServer();
+                return;
+            }
             server = _comunicator.GetSsServer(this);
             if (server == null)
             {
