@@ -14,7 +14,10 @@ namespace ElreRo.Hub
     /// </summary>
     static class Program
     {
-        static void Main()
+        /// <summary>
+        /// Opens the hosts, the engine host and the stations; Main and the tests' hub start here.
+        /// </summary>
+        internal static SgServer Start()
         {
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
@@ -32,6 +35,12 @@ namespace ElreRo.Hub
             var sgServer = new SgServer(restart);
             var sgHost = new SgComunicatorInitializer().InitServerHost<ISgServer>(sgServer);
             FileLogger.Log(LogType.FILE, "Program hosts opened");
+            return sgServer;
+        }
+
+        static void Main()
+        {
+            var sgServer = Start();
             Console.WriteLine("ElreRo hub started, Ctrl+C stops it");
 
             var stopped = new ManualResetEvent(false);

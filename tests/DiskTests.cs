@@ -112,11 +112,9 @@ public class DiskTests
         Inserted(disk);
         Scan(disk);
         _hub.WaitFor(e => e.Sender == Station.FolderScanStation && e.StationStatus == StationStatus.Started);
-        var removed = DateTime.Now;
         Directory.Delete(disk, true);
-        ScanResults(); // the scan goes on over what is left and ends with its results, as a custom scan
-        Assert.True(DateTime.Now - removed > TimeSpan.FromSeconds(1));
+        Assert.Equal(OndemandScanType.Custom, ScanResults().ScanType); // the scan goes on over what is left and ends with its final report
+        _hub.WaitFor(e => e.Sender == Station.FolderScanStation && e.StationStatus == StationStatus.Stopped); // after the history is saved
         Assert.Equal(new[] { disk }, DbClient.Instance.GetHistory().Paths);
-        _hub.WaitFor(e => e.Sender == Station.FolderScanStation && e.StationStatus == StationStatus.Stopped);
     }
 }

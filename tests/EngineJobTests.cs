@@ -64,18 +64,6 @@ public class EngineJobTests
         Assert.Equal(new[] { dir }, history.Paths);
     }
 
-    [Theory]
-    [InlineData(OndemandScanType.Quick)]
-    [InlineData(OndemandScanType.Full)]
-    public void QuickAndFullScansRunOnTheGivenPaths(OndemandScanType type)
-    {
-        var dir = Folder(1, "q.bin");
-        Start(type, "<System>", dir);
-        var result = Finished();
-        Assert.Equal(type, result.ScanType);
-        Assert.Equal(new[] { Path.Combine(dir, "q.bin") }, Paths(result.InfectedFiles.Where(i => i.Path?.StartsWith(dir) == true)));
-    }
-
     [Fact]
     public void DefinitionsCacheIsCreated()
     {

@@ -3,12 +3,12 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using ElreRo.Common.Comunication;
 using ElreRo.Common.Database;
 using ElreRo.Common.Entities;
 using ElreRo.Hub.Comunication;
-using ElreRo.Hub.Comunication.ServiceService;
 using Xunit;
 
 /// <summary>
@@ -26,17 +26,12 @@ public class Hub
 
     Hub()
     {
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs/cmd") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("ELRERO_CMD_LOG", CmdLog);
         var settings = DbClient.Instance.GetSettings();
         settings.SDK = settings.ARW = settings.URL = settings.DCI = "test-key";
         settings.LastKeysUpdate = DateTime.Now;
         DbClient.Instance.SaveSettings(settings);
-        var ssServer = new SsServer(() => { });
-        new SsComunicatorInitializer().InitServerHost<ISsServer>(ssServer);
-        new SsClient();
-        SgServer = new SgServer(() => { });
-        new SgComunicatorInitializer().InitServerHost<ISgServer>(SgServer);
+        SgServer = ElreRo.Hub.Program.Start();
         new SgClient().EnvelopeReceived += (s, e) => Received.Add(e);
         // The engine's real time and web protection starts block until stopped: stopped here so the runner can unload.
         AppDomain.CurrentDomain.DomainUnload += (s, e) => { ElreRo.Hub.EngineGate.EngineGate.UnloadRtEngine(); ElreRo.Hub.EngineGate.EngineGate.StopWEBEngine(); };
@@ -69,8 +64,8 @@ public class HubTests
         var settings = DbClient.Instance.GetSettings();
         settings.GameMode = true;
         Hub.Send(Station.DBService, MessageType.SettingsRequired, settings);
-        var notice = _hub.WaitFor(e => e.Type == MessageType.SettingsRequired && e.Receiver == Station.Forwarding);
-        Assert.True(notice.GetData<SettingsModel>().GameMode);
+        // The change notice comes a second after the last save: one for an earlier save (the start's, another test's) may come first.
+        _hub.WaitFor(e => e.Type == MessageType.SettingsRequired && e.Receiver == Station.Forwarding && e.GetData<SettingsModel>().GameMode);
         Hub.Send(Station.DBService, MessageType.SettingsRequired);
         Assert.True(_hub.WaitFor(e => e.Type == MessageType.SettingsRequired && e.Receiver == Station.UI).GetData<SettingsModel>().GameMode);
     }
@@ -102,6 +97,7 @@ public class HubTests
     public void HubMessagesGuiInfoAndRestartWindows()
     {
         _hub.SgServer.EnvelopeToServer(new Envelope { Receiver = Station.Hub, Type = MessageType.GuiInfo, SerializedData = "{\"GuiProcessId\":42}" });
+        Assert.Equal(42, ((GuiInfo)typeof(SgServer).GetField("_guiInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_hub.SgServer)).GuiProcessId);
         File.Delete(Hub.CmdLog);
         _hub.SgServer.EnvelopeToServer(new Envelope { Receiver = Station.Hub, Type = MessageType.RestartWindows });
         Assert.True(DbClient.Instance.GetSettings().Restart);

@@ -125,7 +125,6 @@ public class ProtectionTests : IDisposable
     public void WebProtectionRefusesListedHostsAndStops()
     {
         var port = ConfigurationManager.AppSettings["WebProxyPort"];
-        Environment.SetEnvironmentVariable("ELRERO_WEB_PROXY_PORT", port);
         Change(s => (s.AppStatus, s.WebProtectionEnabled) = (AppStatus.Premium, true));
         Hub.Send(Station.WebProtectionStation, MessageType.StartStationRequest);
         From(Station.WebProtectionStation, e => e.StationStatus == StationStatus.Listening);

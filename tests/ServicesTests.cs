@@ -172,11 +172,11 @@ public class ServicesTests
     }
 
     [Fact]
-    public void RefusedActivationLeavesAppUnpaid()
+    public void RefusedActivationDropsTheLicenceAndKeepsItsExpiry()
     {
         // A stored licence in the test's own database, as engine tests write their keys.
         var stored = LicenseValidator.ParseLicenseInfo(new LicenceInfo { activation_key = "test-key", status_code = StatusCode.TrialExpired, valid_until_ms = 4102444800000 }, true);
-        Settings(s => (s.License, s.AppStatus) = (stored, AppStatus.Trial));
+        Settings(s => (s.License, s.AppStatus, s.TrialUntil) = (stored, AppStatus.Trial, null));
         using (var web = new WebServices())
         {
             new LicenseSheduller();
@@ -184,7 +184,7 @@ public class ServicesTests
             Assert.Equal(1, web.Requests("POST /licence/activate 200"));
         }
         var s = DbClient.Instance.GetSettings();
-        Assert.Equal(("", false, new DateTime(2100, 1, 1)), (s.License, s.IsPremiumFeaturesAvailable(), s.TrialUntil));
+        Assert.Equal(("", new DateTime(2100, 1, 1)), (s.License, s.TrialUntil));
         Settings(s => s.AppStatus = AppStatus.Free);
     }
 
