@@ -65,7 +65,7 @@ namespace ElreRo.Common
     /// </summary>
     public static class Retryer
     {
-        public static void Retry(Action action, Action<Exception> onFail = null, int retries = 3, int delayMs = 100)
+        public static void Retry(Action action, Action<Exception> onFail = null, int retries = 3)
         {
             for (var tries = 0; ; tries++)
             {
@@ -81,7 +81,7 @@ namespace ElreRo.Common
                         onFail?.Invoke(ex);
                         return;
                     }
-                    Task.Delay(delayMs * (tries + 1)).Wait();
+                    Task.Delay(100 * (tries + 1)).Wait();
                 }
             }
         }
