@@ -2,6 +2,7 @@ using ElreRo.Common;
 using ElreRo.Hub.Comunication;
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Security;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -28,14 +29,15 @@ namespace ElreRo.Hub
 
         /// <summary>
         /// The base address: a23r() on Windows; elsewhere, with no duplex net pipes, the same
-        /// address over net.tcp on the port that App.config gives this initializer.
+        /// address over net.tcp on loopback (reachable from this machine only, as the pipes are)
+        /// and the port that App.config gives this initializer.
         /// </summary>
         string Address()
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 return a23r();
             var port = int.Parse(System.Configuration.ConfigurationManager.AppSettings[GetType().Name + "Port"]);
-            return new UriBuilder(a23r()) { Scheme = "net.tcp", Port = port }.Uri.ToString().TrimEnd('/');
+            return new UriBuilder(a23r()) { Scheme = "net.tcp", Host = IPAddress.Loopback.ToString(), Port = port }.Uri.ToString().TrimEnd('/');
         }
 
         /// <summary>
