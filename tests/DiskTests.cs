@@ -75,6 +75,7 @@ public class DiskTests
         var results = ScanResults();
         Assert.Equal(Path.Combine(disk, "bad.txt"), Assert.Single(results.InfectedFiles).Path);
         Assert.Equal(OndemandScanType.Custom, results.ScanType);
+        _hub.WaitFor(e => e.Sender == Station.FolderScanStation && e.StationStatus == StationStatus.Stopped); // after the history is saved
         Assert.Equal(new[] { disk }, DbClient.Instance.GetHistory().Paths);
         Directory.Delete(disk, true);
     }
