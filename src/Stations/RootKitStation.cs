@@ -25,6 +25,20 @@ namespace ElreRo.Hub.Stations
         [DllImport(assemblyName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int StartRootKit([MarshalAs(UnmanagedType.SafeArray)] string[] array, Int64 arrayLen);
 
+        // Mono marshals no SafeArray: off Windows the same entry point takes the SAFEARRAY built by StartRootKit(List).
+        [DllImport(assemblyName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "StartRootKit")]
+        private static extern int StartRootKit(IntPtr array, Int64 arrayLen);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct SafeArray
+        {
+            public UInt16 cDims, fFeatures;
+            public UInt32 cbElements, cLocks;
+            public IntPtr pvData;
+            public UInt32 cElements;
+            public Int32 lLbound;
+        }
+
         [DllImport(assemblyName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int StopRootKit();
 
@@ -135,7 +149,7 @@ namespace ElreRo.Hub.Stations
                 List<String> drivesList = ((Envelope)e.Argument).GetData<List<String>>();
                 // Blocks until the native scan ends by finishing or being stopped; the return code
                 // is reported as is.
-                int status = StartRootKit(drivesList.ToArray(), drivesList.Count);
+                int status = Environment.OSVersion.Platform != PlatformID.Win32NT ? StartRootKit(drivesList) : StartRootKit(drivesList.ToArray(), drivesList.Count);
                 FileLogger.Log(LogDebug, $"StartRootKit STopping:{status}");
                 Report(GetEnvelopeBase($"STOPPED WITH CODE:{status}"));
             }, ex =>
@@ -143,6 +157,30 @@ namespace ElreRo.Hub.Stations
                 FileLogger.Log(LogError, $"Exception at _bw_DoWork :{ex}");
                 Report(GetEnvelopeBase($"Exception at _bw_DoWork{ex}", MessageType.None));
             }, null);
+        }
+
+        /// <summary>
+        /// Builds the one-dimensional SAFEARRAY of BSTR (fFeatures FADF_BSTR) that Windows marshals for
+        /// StartRootKit, makes the call and frees what it allocated.
+        /// </summary>
+        private static int StartRootKit(List<String> drivesList)
+        {
+            IntPtr[] bstrs = drivesList.Select(Marshal.StringToBSTR).ToArray();
+            IntPtr data = Marshal.AllocHGlobal(IntPtr.Size * bstrs.Length);
+            IntPtr array = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SafeArray)));
+            try
+            {
+                Marshal.Copy(bstrs, 0, data, bstrs.Length);
+                Marshal.StructureToPtr(new SafeArray { cDims = 1, fFeatures = 0x100, cbElements = (UInt32)IntPtr.Size, pvData = data, cElements = (UInt32)bstrs.Length }, array, false);
+                return StartRootKit(array, bstrs.Length);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(array);
+                Marshal.FreeHGlobal(data);
+                foreach (IntPtr bstr in bstrs)
+                    Marshal.FreeBSTR(bstr);
+            }
         }
 
         private void _bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
