@@ -218,7 +218,7 @@ namespace ElreRo.Hub.Stations
 
                 // Drains the queue, including messages added during the loop, sending each before
                 // removing it so order is kept.
-                while (_messages.Any())
+                while (_messages.Count > 0)
                 {
                     var msg = _messages.First();
                     RootKitResponse progress = msg.GetData<RootKitResponse>();
