@@ -107,9 +107,12 @@ namespace ElreRo.Hub.Stations
                 return;
 
             }
-            SetStatus(StationStatus.Stopping);
             // Only signals the native scan; the worker finishes when StartRootKit returns.
             StopRootKit();
+            // Signalled before the report, and the progress not yet sent is dropped: under Mono the
+            // GUI channel takes about 20 envelopes a second, and a report waits behind those queued.
+            _messages.Clear();
+            SetStatus(StationStatus.Stopping);
         }
 
         #region ProgressReport
