@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using ElreRo.Common.Comunication;
 using ElreRo.Common.Comunication.Enums;
+using ElreRo.Common.Comunication.Request;
 using ElreRo.Common.Comunication.Response;
 using ElreRo.Common.Database;
 using ElreRo.Common.Entities;
@@ -79,15 +82,49 @@ public class DiskTests
         Directory.Delete(disk, true);
     }
 
-    [Fact]
-    public void RootKitStartRequestAnswered()
+    /// <summary>Starts the rootkit scan of the folders, then calls started; the station's envelopes until it is back to Ready.</summary>
+    List<Envelope> RootKitScan(string[] folders, Action started = null)
     {
-        Hub.Send(Station.RootKit, MessageType.StartRequest, new[] { Path.Combine(Hub.Root, "stubs") });
-        // Mono cannot marshal StartRootKit's SafeArray string[]: the station's own error path reports it.
-        Assert.Contains("MarshalDirectiveException", _hub.WaitFor(e => e.Sender == Station.RootKit && e.Type == MessageType.None).Text);
-        _hub.WaitFor(e => e.Sender == Station.RootKit && e.StationStatus == StationStatus.Ready);
+        Hub.Send(Station.RootKit, MessageType.StartRequest, folders);
+        started?.Invoke();
+        var list = new List<Envelope>();
+        while (!list.Any(e => e.Text.StartsWith("STOPPED WITH CODE:")) || list.Last().StationStatus != StationStatus.Ready)
+            list.Add(_hub.WaitFor(e => e.Sender == Station.RootKit));
+        return list;
+    }
+
+    [Fact]
+    public void RootKitScanReportsEachFileAndStops()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "rootkit-" + Guid.NewGuid().ToString("N"));
+        var files = new[] { "a/1.txt", "b/2.txt", "b/sub/3.txt" }.Select(f => Path.Combine(root, f)).ToList();
+        for (var i = 0; i < 30000; i++)
+            files.Add(Path.Combine(root, "many", $"{i % 100}", $"{i}.txt"));
+        foreach (var file in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "");
+        }
         Hub.Send(Station.RootKit, MessageType.StopRequest);
         Assert.Equal($"Can't Stop engine with status {StationStatus.Stopped}", _hub.WaitFor(e => e.Sender == Station.RootKit).Text);
+
+        var reports = RootKitScan(new[] { Path.Combine(root, "a"), Path.Combine(root, "b") });
+        var progress = reports.Select(Data<RootKitResponse>).Where(r => r != null).ToList();
+        Assert.Equal(files.Take(3), progress.Select(r => r.CurrentFile).OrderBy(f => f));
+        Assert.Equal(100, progress.Max(r => r.Progres));
+        Assert.Contains(reports, e => e.Text == "STOPPED WITH CODE:0");
+
+        // The stand-in walks these files in a fraction of a second, before an envelope of it reaches the GUI side
+        // (about 20 a second under Mono): the stop is sent in process once the station runs.
+        var station = ((List<BaseStation>)typeof(SgServer).GetField("_stations", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_hub.SgServer)).OfType<RootKitStation>().Single();
+        reports = RootKitScan(new[] { Path.Combine(root, "many") }, () =>
+        {
+            SpinWait.SpinUntil(() => station.GetStatus() == StationStatus.Processing, 60000);
+            _hub.SgServer.EnvelopeToServer(new Envelope { Sender = Station.UI, Receiver = Station.RootKit, Type = MessageType.StopRequest });
+        });
+        Assert.Contains(reports, e => e.Text == "STOPPED WITH CODE:1");
+        Assert.InRange(reports.Count(e => Data<RootKitResponse>(e) != null), 0, 29999);
+        Directory.Delete(root, true);
     }
 
     [Fact]
