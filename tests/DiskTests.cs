@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using ElreRo.Common.Comunication;
@@ -117,7 +116,7 @@ public class DiskTests
 
         // The stand-in walks these files in a fraction of a second, before an envelope of it reaches the GUI side
         // (about 20 a second under Mono): the stop is sent in process once the station runs.
-        var station = ((List<BaseStation>)typeof(SgServer).GetField("_stations", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_hub.SgServer)).OfType<RootKitStation>().Single();
+        var station = _hub.GetStation<RootKitStation>();
         reports = RootKitScan(new[] { Path.Combine(root, "many") }, () =>
         {
             SpinWait.SpinUntil(() => station.GetStatus() == StationStatus.Processing, 60000);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using ElreRo.Common.Comunication;
 using ElreRo.Common.Comunication.Enums;
@@ -103,8 +102,7 @@ public class EngineJobTests
     [Fact]
     public void DefinitionsCacheIsCreated()
     {
-        var stations = (List<BaseStation>)typeof(SgServer).GetField("_stations", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_hub.SgServer);
-        var station = stations.OfType<OnDemandScanStation>().Single();
+        var station = _hub.GetStation<OnDemandScanStation>();
         station.CreateDefinitionsCache();
         for (var i = 0; i < 300 && !station.DefinitionsCacheCreated; i++)
             Task.Delay(100).Wait();

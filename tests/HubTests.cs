@@ -37,6 +37,9 @@ public class Hub
         AppDomain.CurrentDomain.DomainUnload += (s, e) => { ElreRo.Hub.EngineGate.EngineGate.UnloadRtEngine(); ElreRo.Hub.EngineGate.EngineGate.StopWEBEngine(); };
     }
 
+    /// <summary>The hub's running station of type T.</summary>
+    public T GetStation<T>() => ((List<ElreRo.Hub.Stations.BaseStation>)typeof(SgServer).GetField("_stations", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SgServer)).OfType<T>().Single();
+
     public static void Send(Station receiver, MessageType type, object data = null)
     {
         var envelope = new Envelope { Sender = Station.UI, Receiver = receiver, Type = type };
