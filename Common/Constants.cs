@@ -36,6 +36,12 @@ namespace ElreRo.Common
         public static string ServicesWebUrl => Setting("ServicesWebUrl", "http://localhost:8765").TrimEnd('/');
 
         /// <summary>
+        /// The public half (RSA key XML) of the key that signs app updates; an update's own
+        /// SignaturePubKey is not trusted.
+        /// </summary>
+        public static string AppUpdatePublicKey => Setting("AppUpdatePublicKey", "");
+
+        /// <summary>
         /// The product's own domains, which web protection never blocks.
         /// </summary>
         public static string[] GetDomains()

@@ -111,10 +111,14 @@ public class ServicesTests
         {
             var update = UpdateAvailable();
             Assert.Equal((served.ToString(), "log"), (update.Version, update.ChangeLog));
+            Hub.Send(Station.Updater, MessageType.StartRequest);
+            _hub.WaitFor(e => e.Sender == Station.Updater && e.Type == MessageType.RequestStationStatus && e.StationStatus == StationStatus.Stopped);
             Hub.Send(Station.Updater, MessageType.StartRequest, new AppUpdateModel { SavePath = save });
             Assert.NotEmpty(ProgressUntilStopped());
             Assert.Equal(File.ReadAllBytes(Path.Combine(web.Data, "setups/AppUpdate.zip")), File.ReadAllBytes(Package));
             Assert.True(File.Exists(Path.Combine(save, "Setup.iss")));
+            File.WriteAllText(Path.Combine(web.Data, "signing-key.xml"), new System.Security.Cryptography.RSACryptoServiceProvider(2048).ToXmlString(true));
+            Assert.Null(UpdateAvailable().Version);
         }
     }
 

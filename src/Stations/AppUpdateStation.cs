@@ -132,7 +132,11 @@ namespace ElreRo.Hub.Stations
             p => { if (prevProgress != p) { prevProgress = p; Report(GetEnvelopeBase("Progress", p)); } },
             () => //Completed
             {
-              ValidateAppUpdate(appUpdateEnvelope);
+              if (!ValidateAppUpdate(appUpdateEnvelope))
+              {
+                SetStatus(StationStatus.Stopped);
+                return;
+              }
               _webClient.DownloadAppUpdate($"{Constants.ServicesWebUrl}/setups/Installer_Ralriro/{appUpdateEnvelope.Update.UrlSetupIss}",
                                  p => { },
                                  () => { SetStatus(StationStatus.Stopped); },
@@ -145,6 +149,7 @@ namespace ElreRo.Hub.Stations
         (Exception ex) =>
         {
           FileLogger.Log(LogError, $"{Station}:StartRequested exception:{ex}");
+          SetStatus(StationStatus.Stopped);
         }
         );
     }
@@ -154,11 +159,11 @@ namespace ElreRo.Hub.Stations
       {
         return false;
       }
-      return RSAHelper.Verify(model.Token, model.Signature, model.SignaturePubKey);
+      return RSAHelper.Verify(model.Token, model.Signature, Constants.AppUpdatePublicKey);
     }
-    private void ValidateAppUpdate(AppUpdateEnvelopeModel model)
+    private bool ValidateAppUpdate(AppUpdateEnvelopeModel model)
     {
-      TryCatch.Exec
+      return TryCatch.Exec
         (
         () =>
         {
@@ -166,10 +171,9 @@ namespace ElreRo.Hub.Stations
           {
             throw new ApplicationException($"{Station}:ValidateAppUpdate AppUpdateEnvelopeModel not valid");
           }
-          File.ReadAllText(Constants.BasePath + "AppUpdate.zip");
           if (!File.Exists(Constants.BasePath + "AppUpdate.zip"))
           {
-            return;
+            return false;
           }
           var setupHash = EncryptorHelper.GetFile256Hash(Constants.BasePath + "AppUpdate.zip");
           var key = GetKeyBase();
@@ -194,11 +198,13 @@ namespace ElreRo.Hub.Stations
               throw new Exception($"{Station}:ValidateAppUpdate decryption not valid [{kvp.Key}] does not exist in model");
             }
           }
+          return true;
         },
         (Exception ex) =>
         {
           FileLogger.Log(LogError, $"{Station}:ValidateAppUpdate exception:{ex}");
           File.Delete(Constants.BasePath + "/AppUpdate.zip");
+          return false;
         }
         );
     }

@@ -4,7 +4,7 @@
 // Routes (all answers JSON unless said):
 //   GET  /keys                             {"arw":"","dci":"","sdk":"","url":""}: no engine keys, ever.
 //   POST /licence/activate                 {"status_code":"Invalid","activation_key":"","message":...}: always refused.
-//   GET  /appupdate?version=1.0.0.0        data/appupdate.json as a signed update envelope when its Version is newer
+//   GET  /appupdate?version=1.0.0.0        data/appupdate.json as an update envelope signed with data/signing-key.xml when its Version is newer
 //                                          than the query's, {} when not; 404 without appupdate.json or its package.
 //   GET  /setups/Installer_Ralriro/{name}  the file data/setups/{name} (application/octet-stream); 404 if missing.
 //   GET  /ccdb                             data/ccdb.json (browser data); 404 if missing.
@@ -29,11 +29,6 @@ namespace ElreRo.Stubs.WebServices
         const string UpdateKeyBase = "UPDATE_KEY_PLACEHOLDER";
         static readonly int[] HashPositions = { 2, 23, 25, 31, 39, 45, 52, 60 };
 
-        /// <summary>
-        /// Signs update tokens; made at start and never stored, its public half goes out with each
-        /// envelope.
-        /// </summary>
-        static readonly RSACryptoServiceProvider _signer = new RSACryptoServiceProvider(2048);
         static string _data;
 
         static void Main(string[] args)
@@ -111,14 +106,18 @@ namespace ElreRo.Stubs.WebServices
                 hash = string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
             }
             var token = Encrypt(update.ToString(Formatting.None), UpdateKeyBase + string.Concat(HashPositions.Select(i => hash[i])));
-            var signature = Convert.ToBase64String(_signer.SignData(Encoding.UTF8.GetBytes(token), "SHA256"));
-            return Json(context, new JObject
+            // Signed with data/signing-key.xml, whose public half the hub's AppUpdatePublicKey setting holds.
+            using (var signer = new RSACryptoServiceProvider())
             {
-                ["Update"] = update,
-                ["Token"] = token,
-                ["Signature"] = signature,
-                ["SignaturePubKey"] = _signer.ToXmlString(false)
-            });
+                signer.FromXmlString(File.ReadAllText(Path.Combine(_data, "signing-key.xml")));
+                return Json(context, new JObject
+                {
+                    ["Update"] = update,
+                    ["Token"] = token,
+                    ["Signature"] = Convert.ToBase64String(signer.SignData(Encoding.UTF8.GetBytes(token), "SHA256")),
+                    ["SignaturePubKey"] = signer.ToXmlString(false)
+                });
+            }
         }
 
         /// <summary>
