@@ -170,7 +170,7 @@ namespace ElreRo.Hub.Stations
         /// <summary>
         /// Runs a throwaway scan to warm the engine definitions. It waits 5 s between tries while
         /// settings, the engine path or an idle station are missing, and an exception retries at
-        /// once. The counter is decremented but never stops the retries.
+        /// once on another task while the counter stays above zero.
         /// </summary>
         public void CreateDefinitionsCache(int retry = 100)
         {
@@ -222,7 +222,10 @@ namespace ElreRo.Hub.Stations
             }, ex =>
             {
                 FileLogger.Log(LogError, $"{Station}:CreateDefinitionsCache Exception:{ex}");
-                CreateDefinitionsCache(retry);
+                if (retry > 0)
+                {
+                    Task.Run(() => CreateDefinitionsCache(retry));
+                }
             });
         }
 
@@ -906,7 +909,7 @@ namespace ElreRo.Hub.Stations
                 var report = new OnDemandResponse()
                 {
                     ItemsScaned = _filesScanned,
-                    Progres = (float)(100 * _filesScanned) / (newFilesFound),
+                    Progres = newFilesFound == 0 ? 0 : (float)(100 * _filesScanned) / (newFilesFound),
                     CurrentFile = scanedItem?.Path ?? "",
                     ItemsInfected = _infectionsHolder.GetCount(),
                     Duration = DateTime.Now - _scanStart,
@@ -937,13 +940,13 @@ namespace ElreRo.Hub.Stations
         #endregion
 
         #region Dispose
-        /// <summary>
-        /// Only the report timer is released. The CPU timer and the performance counters stay
-        /// alive.
-        /// </summary>
         protected virtual void Dispose(bool clean)
         {
             _timer?.Dispose();
+            _cpuCounterTimer?.Dispose();
+            _cpuCounter?.Dispose();
+            _processCpuCounter?.Dispose();
+            _diskCounter?.Dispose();
         }
         #endregion
 
