@@ -67,7 +67,7 @@ namespace ElreRo.Hub.Stations
                 FileLogger.Log(LogDebug, $"{Station}:GetQuarantinedFiles while");
                 TryCatch.Exec(() =>
                 {
-                    qList = _quarFiles.Clone().GroupBy(q => q.SweepedPath)
+                    qList = CloneQuarFiles().GroupBy(q => q.SweepedPath)
                         .Select(kv => kv.OrderByDescending(q => q.QuarantineDate).First()).ToHashSet();
                     FileLogger.Log(LogDebug, $"{Station}:GetQuarantinedFiles _quarFiles grouped by path");
                     var dublicateItems = GetDublicateItemIds(qList.Select(q=>q.Id).ToList());
@@ -80,7 +80,7 @@ namespace ElreRo.Hub.Stations
                     else if (_quarFiles.Count > MaxQuarFiles)
                     {
                         FileLogger.Log(LogDebug, $"{Station}:GetQuarantinedFiles EngineTaskType.QuarantineDelete  toomany");
-                        var totoDelete = _quarFiles.Clone().OrderByDescending(q => q.QuarantineDate).Skip(MaxQuarFiles)
+                        var totoDelete = CloneQuarFiles().OrderByDescending(q => q.QuarantineDate).Skip(MaxQuarFiles)
                             .Select(q => q.Id);
                         EngineServer.StartTask(EngineTaskType.QuarantineDelete, string.Join(";", totoDelete.ToArray()));
                         FileLogger.Log(LogDebug, $"{Station}:GetQuarantinedFiles EngineTaskType.QuarantineDelete toomany DONE");
@@ -161,19 +161,19 @@ namespace ElreRo.Hub.Stations
                 FileLogger.Log(LogDebug, $"{Station}:GetDublicateItemIds profided ids list is empty");
                 return dublicatedIds;
             }
-            if (!_quarFiles.Any())
+            if (!CloneQuarFiles().Any())
             {
                 FileLogger.Log(LogDebug, $"{Station}:GetDublicateItemIds start EngineTaskType.QuarantineAskForQuarantinedFiles");
                 EngineServer.StartTask(EngineTaskType.QuarantineAskForQuarantinedFiles);
                 FileLogger.Log(LogDebug, $"{Station}:GetDublicateItemIds start EngineTaskType.QuarantineAskForQuarantinedFiles FINISHED");
             }
-            if (!_quarFiles.Any())
+            if (!CloneQuarFiles().Any())
             {
                 FileLogger.Log(LogDebug, $"{Station}:GetDublicateItemIds _quarFiles empty");
                 return dublicatedIds;
             }
 
-            var quarFiles = _quarFiles.Clone().DistinctBy(i => i.Id);
+            var quarFiles = CloneQuarFiles().DistinctBy(i => i.Id);
             var mapByPath = quarFiles.GroupBy(q=>q.SweepedPath.ToLower()).ToDictionary(i => i.Key.ToLower(), j=>j.Select(k=>k.Id));
             var mapById = quarFiles.ToDictionary(i=>i.Id,j=>j);
 
@@ -211,6 +211,7 @@ namespace ElreRo.Hub.Stations
             }
             if (_bw.IsBusy)
             {
+                tasks.Enqueue(action);
                 return;
             }
 
@@ -231,6 +232,7 @@ namespace ElreRo.Hub.Stations
             }
             if (_bw.IsBusy)
             {
+                tasks.Enqueue(action);
                 return;
             }
 
@@ -258,6 +260,7 @@ namespace ElreRo.Hub.Stations
             }
             if (_bw.IsBusy)
             {
+                tasks.Enqueue(action);
                 return;
             }
 
@@ -279,10 +282,27 @@ namespace ElreRo.Hub.Stations
             }
             if (_bw.IsBusy)
             {
+                tasks.Enqueue(action);
                 return;
             }
 
             _bw.RunWorkerAsync(action);
+        }
+
+        private HashSet<QuarFile> CloneQuarFiles()
+        {
+            lock (_quarFilesLock)
+            {
+                return _quarFiles.Clone();
+            }
+        }
+
+        private void ClearQuarFiles()
+        {
+            lock (_quarFilesLock)
+            {
+                _quarFiles.Clear();
+            }
         }
 
         private void QuarFileRegistrator(string message)
@@ -321,12 +341,12 @@ namespace ElreRo.Hub.Stations
                         {
                             _quarFilesCount = -1;
                         }
-                        _quarFiles.Clear();
+                        ClearQuarFiles();
                         int taskResult = -999;
                         switch (action.Action)
                         {
                             case QuarAction.List:
-                                _quarFiles.Clear();
+                                ClearQuarFiles();
                                break;
                             case QuarAction.Delete:
                                 action.IdList.AddRange(GetDublicateItemIds(action.IdList));
@@ -336,7 +356,7 @@ namespace ElreRo.Hub.Stations
                                     Param0 = string.Join(";", action.IdList.ToArray()),
                                     Result0 = -888
                                 });
-                                _quarFiles.Clear();
+                                ClearQuarFiles();
                                EngineServer.StartTask(EngineTaskType.QuarantineAskForQuarantinedFiles);
                                 Report(GetEnvelopeBase(GetQuarantinedFiles()));
                                 break;
@@ -361,7 +381,7 @@ namespace ElreRo.Hub.Stations
                                 });
                                 FileLogger.Log(LogError,$"responed QuarantineRestore {taskResult}");
 
-                                _quarFiles.Clear();
+                                ClearQuarFiles();
                                 EngineServer.StartTask(EngineTaskType.QuarantineAskForQuarantinedFiles);
                                 Report(GetEnvelopeBase(GetQuarantinedFiles()));
                                 break;
@@ -398,7 +418,7 @@ namespace ElreRo.Hub.Stations
 
                                     }
                                 });
-                                _quarFiles.Clear();
+                                ClearQuarFiles();
                                 SetDesinfectionStatuses(action.DisinfectionRequest.Threats,StatusType.Deleted);
                                 UpdateLastScanHistory(action.DisinfectionRequest.Threats);
 
@@ -422,7 +442,7 @@ namespace ElreRo.Hub.Stations
                                 notReso = action.DisinfectionRequest.Threats.Where(t => !t.Resolved).ToList();
                                 FileLogger.Log(LogDebug, $"{Station}:MoveToQuarantine AFTER NOT Resolved.Count =  {notReso.Count}");
 
-                                _quarFiles.Clear();
+                                ClearQuarFiles();
                                 EngineServer.StartTask(EngineTaskType.QuarantineAskForQuarantinedFiles);
                                 Report(GetEnvelopeBase(GetQuarantinedFiles()));
                                 break;
@@ -444,7 +464,7 @@ namespace ElreRo.Hub.Stations
                 () =>
                 {
                     FileLogger.Log(LogDebug,$"{Station}:tasks list empty, exiting");
-                    _quarFiles.Clear();
+                    ClearQuarFiles();
                     EngineServer.StartTask(EngineTaskType.QuarantineAskForQuarantinedFiles);
                     FileLogger.Log(LogDebug,$"{Station}:setting status STOPPED");
 
@@ -629,7 +649,7 @@ namespace ElreRo.Hub.Stations
         {
             TryCatch.Exec(() =>
             {
-                _quarFiles.Clear();
+                ClearQuarFiles();
                 if (File.Exists(scanedItem.MainPath))
                 {
                     scanedItem.QuarStatus = CallEngineQuarantine(scanedItem.MainPath, scanedItem.ThreatName);
@@ -640,8 +660,8 @@ namespace ElreRo.Hub.Stations
                 }
 
                 EngineServer.StartTask(EngineTaskType.QuarantineAskForQuarantinedFiles);
-                var quarFile = _quarFiles.OrderBy(q => q.QuarantineDate).LastOrDefault();
-                if (quarFile != null)
+                var quarFile = CloneQuarFiles().OrderBy(q => q.QuarantineDate).LastOrDefault();
+                if (quarFile != null && scanedItem.QuarStatus == QuarStatus.Quarantined)
                 {
                     EngineServer.StartTask(EngineTaskType.QuarantineDelete, quarFile.Id);
                 }
@@ -708,7 +728,7 @@ namespace ElreRo.Hub.Stations
         {
             ids.ForEach(id =>
             {
-                var quar = _quarFiles.FirstOrDefault(q => q.Id == id);
+                var quar = CloneQuarFiles().FirstOrDefault(q => q.Id == id);
                 if (quar != null)
                 {
                     string folder = string.Empty;
