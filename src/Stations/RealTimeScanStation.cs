@@ -192,6 +192,7 @@ namespace ElreRo.Hub.Stations
                 else
                 {
                     // An empty list clears the protected paths that an earlier start may have set.
+                    _arwStarted = false;
                     EngineServer.StartTask(EngineTaskType.AddArwProtectedPaths, "");
                     FileLogger.Log(LogDebug,$"{Station} AddProtectedPaths NO PATH");
                 }
@@ -361,6 +362,8 @@ namespace ElreRo.Hub.Stations
             if (_settings.RealTimePausedTill != null && _settings.RealTimePausedTill.Value > DateTime.Now)
             {
                 FileLogger.Log(LogDebug,$"{Station} CheckForPause  FOUND valid PAUSE");
+                _pauseTimer?.Stop();
+                _pauseTimer?.Dispose();
                 _pauseTimer = new Timer
                 {
                     AutoReset = false
@@ -500,7 +503,6 @@ namespace ElreRo.Hub.Stations
                     // Tracks the enabled flag the engine was started with. SettingsUpdated
                     // compares against it.
                     _rtActive = settings.RealTimeScanEnabled;
-                    _arwStarted = false;
 
                     bool report = true;
                     // Sends an empty envelope every 500 ms while StartRealTime blocks, until
@@ -646,6 +648,8 @@ namespace ElreRo.Hub.Stations
             _bw.Dispose();
             _timer?.Stop();
             _timer?.Dispose();
+            _pauseTimer?.Stop();
+            _pauseTimer?.Dispose();
         }
     }
 }
