@@ -136,15 +136,15 @@ namespace ElreRo.Hub.Stations
                   return;
                }
 
-               // UpdateSuccess with Stopped status is reported before the engine is told to stop;
+               // UpdateStopped with Stopped status is reported once the engine is told to stop;
                // the worker checks the stop flag only between steps, so a running
                // UpdateDefinitions call is not interrupted by the flag alone.
                Envelope en = GetEnvelopeBase("");
                en.StationStatus = StationStatus.Stopped;
-               en.Type = MessageType.UpdateSuccess;
-               Report(en);
+               en.Type = MessageType.UpdateStopped;
                stop = true;
                EngineServer.StartTask(EngineTaskType.UpdateStop);
+               Report(en);
             },
 
             ex =>
@@ -176,10 +176,7 @@ namespace ElreRo.Hub.Stations
       private void _bw_DoWork(object sender, DoWorkEventArgs e)
       {
          FileLogger.Log(LogDebug,$"{Station}:_bw_DoWork Start");
-         // The lambda is async, so DoWork returns at the first await and IsBusy turns false while
-         // UpdateDefinitions may still be running; the finally block may likewise run before the
-         // body ends.
-         TryCatch.Exec(async () =>
+         TryCatch.Exec(() =>
          {
             if (stop)
             {
@@ -226,7 +223,7 @@ namespace ElreRo.Hub.Stations
             FileLogger.Log(LogDebug,$"{Station}:_bw_DoWork about to exit with status:{result}");
             // Browser data and the remote whitelists are refreshed in parallel with the
             // definitions download, and the status is only set once both are done.
-            await updateBrowsersTask;
+            updateBrowsersTask.Wait();
             // An up-to-date result does not reset _lastUpdateCheck, so the next automatic request
             // is not held back by the 30-minute wait.
             if (result == 2)
@@ -282,7 +279,7 @@ namespace ElreRo.Hub.Stations
                   FileLogger.Log(LogError,$"{Station}:Exception at _bw_DoWork :{ex}");
                   // Any exception still leaves the station Stopped, so a later StartRequested can
                   // pass the status check.
-                  SetStatus(StationStatus.Stopped, GetEngineInfoResponse(), MessageType.UpdateSuccess);
+                  SetStatus(StationStatus.Stopped, GetEngineInfoResponse(), MessageType.UpdateFailed);
                   Report(GetEnvelopeBase($"Update Exception at _bw_DoWork:{ex}"));
                }, () =>
             {
@@ -368,8 +365,9 @@ namespace ElreRo.Hub.Stations
       {
          TryCatch.Exec(() =>
             {
-               // A new timer is created on each start; AutoReset is false, so it fires once and
-               // timer_Elapsed restarts it only while the worker is busy.
+               // A new timer is created on each start and the previous one released; AutoReset is
+               // false, so it fires once and timer_Elapsed restarts it only while the worker is busy.
+               _timer?.Dispose();
                _timer = new System.Timers.Timer();
                _timer.Interval = 250;
                _timer.Elapsed += timer_Elapsed;
