@@ -197,6 +197,13 @@ namespace ElreRo.Hub.Stations
             TryCatch.Exec(() =>
             {
                 FileLogger.Log(LogDebug, $"{Station} restart Start");
+                // A stop is refused while Starting, so the engine's start confirmation is waited
+                // for first.
+                while (GetStatus() == StationStatus.Starting)
+                {
+                    FileLogger.Log(LogDebug, $"{Station} waiting for start before stop ");
+                    Task.Delay(1000).Wait();
+                }
                 StopRequested(envelope);
                 // Both conditions are needed: the worker may still be running after the status has
                 // already become Idle, or the reverse.
