@@ -127,7 +127,10 @@ namespace ElreRo.Hub.Stations
         {
 
             var response = new RootKitResponse();
-            SetStatus(StationStatus.Processing);
+            if (GetStatus() != StationStatus.Stopping)
+            {
+                SetStatus(StationStatus.Processing);
+            }
 
             var fileCount = _backgroundFileCounter.GetFileCount();
             // The total is raised to filesScanned so progress never goes above 100 while the count
@@ -217,7 +220,10 @@ namespace ElreRo.Hub.Stations
         {
             TryCatch.Exec(() =>
             {
-                SetStatus(StationStatus.Processing);
+                if (GetStatus() != StationStatus.Stopping)
+                {
+                    SetStatus(StationStatus.Processing);
+                }
 
                 // Drains the queue, including messages added during the loop, sending each before
                 // removing it so order is kept.
@@ -236,9 +242,9 @@ namespace ElreRo.Hub.Stations
                 Report(this.GetEnvelopeBase($"Error in timer_Elapsed:{ex}", MessageType.None));
             }, () =>
              {
-                 // Keeps polling while the worker is busy; after it ends, a last drain has run and
-                 // the status goes back to Ready.
-                 if (this._bw.IsBusy)
+                 // Keeps polling while the worker is busy or progress is still queued; after it
+                 // ends, a last drain has run and the status goes back to Ready.
+                 if (this._bw.IsBusy || _messages.Count > 0)
                  {
                      this._timer.Start();
                  }
