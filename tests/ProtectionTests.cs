@@ -80,6 +80,7 @@ public class ProtectionTests : IDisposable
         Hub.Send(Station.RealTimeManger, MessageType.SettingsUpdated);
         Hub.Send(Station.RealTimeManger, MessageType.Restart);
         From(Station.RealTimeManger, e => e.StationStatus == StationStatus.Stopped);
+        Assert.True(From(Station.RealTimeManger, e => e.StationStatus == StationStatus.Running).GetData<RealTimeResponse>().Arw);
         From(Station.RealTimeManger, e => e.Type == MessageType.Stared);
         return (watched, guarded);
     }
