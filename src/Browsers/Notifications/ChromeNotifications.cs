@@ -53,6 +53,9 @@ namespace ElreRo.Hub.Browsers.Notifications
             // the JProperty objects from the freshly loaded _JsonDoc, and that is the object
             // serialized below.
             var entries = GetMaliciosEntries();
+            // A preferences file that could not be read is left as it is.
+            if (_JsonDoc == null)
+                return false;
             maliciousDomains.ForEach(d =>
             {
                 // Hosts match case-insensitively, so "A.Example" selects the entry for
@@ -93,6 +96,7 @@ namespace ElreRo.Hub.Browsers.Notifications
             catch (Exception ex)
             {
                 AppCenterHelper.TrackError($"ChromeNotifications.GetMaliciosEntries failed to parse preferences", ex);
+                _JsonDoc = null;
                 return result;
             }
             // Each value in this map is an origin URL. A matching property is removed whole.

@@ -48,6 +48,9 @@ namespace ElreRo.Hub.Browsers.Notifications
             // Removal needs the JProperty objects of the document loaded here. Removing them edits
             // _JsonDoc in place before it is saved.
             var entries = GetMaliciosEntries();
+            // A preferences file that could not be read is left as it is.
+            if (_JsonDoc == null)
+                return false;
             maliciousDomains.ForEach(d =>
             {
                 entries.Where(e => e.Host.Equals(d, StringComparison.InvariantCultureIgnoreCase)).ForEach(e =>
@@ -86,6 +89,7 @@ namespace ElreRo.Hub.Browsers.Notifications
             catch (Exception ex)
             {
                 AppCenterHelper.TrackError($"EdgeNotifications.GetMaliciosEntries failed to parse preferences", ex);
+                _JsonDoc = null;
                 return result;
             }
             var exceptions = GetJsonObject(_JsonDoc, "profile", "content_settings", "exceptions", "notifications");
