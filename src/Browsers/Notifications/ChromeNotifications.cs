@@ -181,15 +181,16 @@ namespace ElreRo.Hub.Browsers.Notifications
             }, ex => string.Empty);
         }
         /// <summary>
-        /// This is a suffix match. The host "push.a.example" matches the listed domain "a.example".
+        /// This is a suffix match at a dot. The host "push.a.example" matches the listed domain
+        /// "a.example", and "pusha.example" does not.
         /// </summary>
         private bool IsUrlMalicious(Uri uri)
         {
-            return (_maliciousDomains.FirstOrDefault(uri.Host.EndsWith) != null);
+            return (_maliciousDomains.FirstOrDefault(d => uri.Host.Equals(d) || uri.Host.EndsWith("." + d)) != null);
         }
         private bool IsUrlMalicious(string uri)
         {
-            return (_maliciousDomains.FirstOrDefault(uri.EndsWith) != null);
+            return (_maliciousDomains.FirstOrDefault(d => uri.Equals(d) || uri.EndsWith("." + d)) != null);
         }
     }
     class MaliciosEntryBase

@@ -150,15 +150,15 @@ namespace ElreRo.Hub.Browsers.Notifications
             }, ex => string.Empty);
         }
         /// <summary>
-        /// Suffix match on the host: "push.a.example" matches "a.example".
+        /// Suffix match on the host at a dot: "push.a.example" matches "a.example", "pusha.example" does not.
         /// </summary>
         private bool IsUrlMalicious(Uri uri)
         {
-            return (_maliciousDomains.FirstOrDefault(uri.Host.EndsWith) != null);
+            return (_maliciousDomains.FirstOrDefault(d => uri.Host.Equals(d) || uri.Host.EndsWith("." + d)) != null);
         }
         private bool IsUrlMalicious(string uri)
         {
-            return (_maliciousDomains.FirstOrDefault(uri.EndsWith) != null);
+            return (_maliciousDomains.FirstOrDefault(d => uri.Equals(d) || uri.EndsWith("." + d)) != null);
         }
     }
 }
