@@ -65,11 +65,11 @@ namespace ElreRo.Hub.Browsers.Extensions
             // Chrome is stopped before any file is touched because it holds these files open and
             // rewrites the preferences on exit.
             KillChrome();
-            extensionIds.ToList().ForEach(RemoveExtension);
-            return true;
+            return extensionIds.ToList().Select(RemoveExtension).ToList().All(r => r);
         }
-        private void RemoveExtension(BrowserExtensionModel extension)
+        private bool RemoveExtension(BrowserExtensionModel extension)
         {
+            var removed = true;
             // Kills Chrome again on every attempt, since it may restart between removals or
             // retries.
             Retryer.Retry(() =>
@@ -88,9 +88,11 @@ namespace ElreRo.Hub.Browsers.Extensions
                 CleanSecurePreferences(extension.Id);
             }, (ex) =>
             {
+                removed = false;
                 Common.AppCenterHelper.TrackError("ChromeExtensions.RemoveMalicious failed(retried)to clean chrome extension:" + extension.Id + " ", ex);
             }
             );
+            return removed;
         }
         /// <summary>
         /// Installed ids are the property names under extensions.settings in Secure Preferences,

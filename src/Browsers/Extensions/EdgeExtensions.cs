@@ -72,11 +72,11 @@ namespace ElreRo.Hub.Browsers.Extensions
             // Edge is stopped first so it does not hold the files open or write the preferences
             // back over the edits.
             KillEdge();
-            extensionIds.ToList().ForEach(RemoveExtension);
-            return true;
+            return extensionIds.ToList().Select(RemoveExtension).ToList().All(r => r);
         }
-        private void RemoveExtension(BrowserExtensionModel extension)
+        private bool RemoveExtension(BrowserExtensionModel extension)
         {
+            var removed = true;
             // Edge is killed on every attempt in case it restarted between removals or retries.
             Retryer.Retry(() =>
             {
@@ -91,9 +91,11 @@ namespace ElreRo.Hub.Browsers.Extensions
                 CleanSecurePreferences(extension.Id);
             }, (ex) =>
             {
+                removed = false;
                 Common.AppCenterHelper.TrackError("EdgeExtensions.RemoveMalicious failed(retried)to clean Edge extension:" + extension.Id + " ", ex);
             }
             );
+            return removed;
         }
         private void CleanPreferences(string extensionId)
         {
