@@ -210,7 +210,7 @@ namespace ElreRo.Hub.Browsers.Extensions
                         // The next index is one above the highest numeric value name, so existing
                         // entries are kept; for names "1" and "3", the new value is written under
                         // "4".
-                        var subKeys = nestedRegKey.GetSubKeyNames();
+                        var subKeys = nestedRegKey.GetValueNames();
                         var index = 1;
                         foreach (var subKey in subKeys)
                         {

@@ -201,7 +201,7 @@ namespace ElreRo.Hub.Browsers.Extensions
                     {
                         // The new value name is one above the highest numeric name; with names "2"
                         // and "5" it is "6".
-                        var subKeys = nestedRegKey.GetSubKeyNames();
+                        var subKeys = nestedRegKey.GetValueNames();
                         var index = 1;
                         foreach (var subKey in subKeys)
                         {
