@@ -67,19 +67,21 @@ namespace ElreRo.Hub.Browsers.Notifications
             });
 
             // Chrome is closed again right before the write, so a browser started since the first
-            // kill cannot overwrite the cleaned file. A failed save is only tracked, and the
-            // method still returns true.
+            // kill cannot overwrite the cleaned file. A failed save is tracked, and the method
+            // returns false.
+            var saved = true;
             Retryer.Retry(() =>
             {
                 KillChrome();
                 File.WriteAllText(_preferencesPath, JsonConvert.SerializeObject(_JsonDoc));
             }, ex =>
             {
+                saved = false;
                 AppCenterHelper.TrackError($"ChromeNotifications.RemoveMalicious failed(retried) to save cleaned json file ", ex);
 
             }, 0);
 
-            return true;
+            return saved;
         }
 
         private IEnumerable<MaliciosEntryChrome> GetMaliciosEntries()

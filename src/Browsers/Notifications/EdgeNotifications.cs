@@ -60,18 +60,20 @@ namespace ElreRo.Hub.Browsers.Notifications
             });
 
             // Edge is closed again before writing, so it cannot replace the cleaned file. A failed
-            // save is only tracked, and true is still returned.
+            // save is tracked, and false is returned.
+            var saved = true;
             Retryer.Retry(() =>
             {
                 KillEdge();
                 File.WriteAllText(_preferencesPath, JsonConvert.SerializeObject(_JsonDoc));
             }, ex =>
             {
+                saved = false;
                 AppCenterHelper.TrackError($"EdgeNotifications.RemoveMalicious failed(retried) to save cleaned json file ", ex);
 
             }, 0);
 
-            return true;
+            return saved;
         }
 
         private IEnumerable<MaliciosEntryChrome> GetMaliciosEntries()
