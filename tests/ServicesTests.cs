@@ -270,13 +270,21 @@ public class ServicesTests
             File.WriteAllText(file, "{'profile':{'content_settings':{'exceptions':{'notifications':{'https://push-spam.example:443,*':{},'https://fine.example:443,*':{}}}}}}");
         if (browser == "Firefox")
         {
-            Sql(file, "CREATE TABLE moz_perms (id INTEGER PRIMARY KEY, origin TEXT); INSERT INTO moz_perms (origin) VALUES (@p), ('https://fine.example')");
+            Sql(file, "CREATE TABLE moz_perms (id INTEGER PRIMARY KEY, origin TEXT); INSERT INTO moz_perms (origin) VALUES (@p), ('https://fine.example'), ('https://mynotify-ads.example')");
             present = () => Sql(file, "SELECT count(*) FROM moz_perms WHERE origin = @p").ToString() == "1";
         }
         var found = Scan(home);
         Assert.Equal(browser, Assert.Single(found).Browser.ToString());
         CleanUp(home, found, () => !present());
         Assert.False(present());
+        if (browser == "Firefox")
+            return;
+        // Preferences cut short are left as they are; the extension, removed after them, shows the request done.
+        var preferences = Path.Combine(profile, "Preferences");
+        File.WriteAllText(preferences, "{'profile':");
+        var installed = Extensions(profile, Listed);
+        CleanUp(home, new[] { TypeType.PushNotification, TypeType.Extension }.Select(t => new ScanedItem { Browser = found.Single().Browser, Type = t, FileName = t == TypeType.Extension ? Listed : "push-spam.example" }), () => !installed(Listed));
+        Assert.Equal((false, "{'profile':"), (installed(Listed), File.ReadAllText(preferences)));
     }
 
     [Fact]
