@@ -53,6 +53,9 @@ namespace ElreRo.Hub.Browsers.Notifications
             // the JProperty objects from the freshly loaded _JsonDoc, and that is the object
             // serialized below.
             var entries = GetMaliciosEntries();
+            // A preferences file that could not be read is left as it is.
+            if (_JsonDoc == null)
+                return false;
             maliciousDomains.ForEach(d =>
             {
                 // Hosts match case-insensitively, so "A.Example" selects the entry for
@@ -64,19 +67,21 @@ namespace ElreRo.Hub.Browsers.Notifications
             });
 
             // Chrome is closed again right before the write, so a browser started since the first
-            // kill cannot overwrite the cleaned file. A failed save is only tracked, and the
-            // method still returns true.
+            // kill cannot overwrite the cleaned file. A failed save is tracked, and the method
+            // returns false.
+            var saved = true;
             Retryer.Retry(() =>
             {
                 KillChrome();
                 File.WriteAllText(_preferencesPath, JsonConvert.SerializeObject(_JsonDoc));
             }, ex =>
             {
+                saved = false;
                 AppCenterHelper.TrackError($"ChromeNotifications.RemoveMalicious failed(retried) to save cleaned json file ", ex);
 
             }, 0);
 
-            return true;
+            return saved;
         }
 
         private IEnumerable<MaliciosEntryChrome> GetMaliciosEntries()
@@ -93,6 +98,7 @@ namespace ElreRo.Hub.Browsers.Notifications
             catch (Exception ex)
             {
                 AppCenterHelper.TrackError($"ChromeNotifications.GetMaliciosEntries failed to parse preferences", ex);
+                _JsonDoc = null;
                 return result;
             }
             // Each value in this map is an origin URL. A matching property is removed whole.
@@ -177,15 +183,16 @@ namespace ElreRo.Hub.Browsers.Notifications
             }, ex => string.Empty);
         }
         /// <summary>
-        /// This is a suffix match. The host "push.a.example" matches the listed domain "a.example".
+        /// This is a suffix match at a dot. The host "push.a.example" matches the listed domain
+        /// "a.example", and "pusha.example" does not.
         /// </summary>
         private bool IsUrlMalicious(Uri uri)
         {
-            return (_maliciousDomains.FirstOrDefault(uri.Host.EndsWith) != null);
+            return (_maliciousDomains.FirstOrDefault(d => uri.Host.Equals(d) || uri.Host.EndsWith("." + d)) != null);
         }
         private bool IsUrlMalicious(string uri)
         {
-            return (_maliciousDomains.FirstOrDefault(uri.EndsWith) != null);
+            return (_maliciousDomains.FirstOrDefault(d => uri.Equals(d) || uri.EndsWith("." + d)) != null);
         }
     }
     class MaliciosEntryBase

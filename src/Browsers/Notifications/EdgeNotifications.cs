@@ -48,6 +48,9 @@ namespace ElreRo.Hub.Browsers.Notifications
             // Removal needs the JProperty objects of the document loaded here. Removing them edits
             // _JsonDoc in place before it is saved.
             var entries = GetMaliciosEntries();
+            // A preferences file that could not be read is left as it is.
+            if (_JsonDoc == null)
+                return false;
             maliciousDomains.ForEach(d =>
             {
                 entries.Where(e => e.Host.Equals(d, StringComparison.InvariantCultureIgnoreCase)).ForEach(e =>
@@ -57,18 +60,20 @@ namespace ElreRo.Hub.Browsers.Notifications
             });
 
             // Edge is closed again before writing, so it cannot replace the cleaned file. A failed
-            // save is only tracked, and true is still returned.
+            // save is tracked, and false is returned.
+            var saved = true;
             Retryer.Retry(() =>
             {
                 KillEdge();
                 File.WriteAllText(_preferencesPath, JsonConvert.SerializeObject(_JsonDoc));
             }, ex =>
             {
+                saved = false;
                 AppCenterHelper.TrackError($"EdgeNotifications.RemoveMalicious failed(retried) to save cleaned json file ", ex);
 
             }, 0);
 
-            return true;
+            return saved;
         }
 
         private IEnumerable<MaliciosEntryChrome> GetMaliciosEntries()
@@ -86,6 +91,7 @@ namespace ElreRo.Hub.Browsers.Notifications
             catch (Exception ex)
             {
                 AppCenterHelper.TrackError($"EdgeNotifications.GetMaliciosEntries failed to parse preferences", ex);
+                _JsonDoc = null;
                 return result;
             }
             var exceptions = GetJsonObject(_JsonDoc, "profile", "content_settings", "exceptions", "notifications");
@@ -146,15 +152,15 @@ namespace ElreRo.Hub.Browsers.Notifications
             }, ex => string.Empty);
         }
         /// <summary>
-        /// Suffix match on the host: "push.a.example" matches "a.example".
+        /// Suffix match on the host at a dot: "push.a.example" matches "a.example", "pusha.example" does not.
         /// </summary>
         private bool IsUrlMalicious(Uri uri)
         {
-            return (_maliciousDomains.FirstOrDefault(uri.Host.EndsWith) != null);
+            return (_maliciousDomains.FirstOrDefault(d => uri.Host.Equals(d) || uri.Host.EndsWith("." + d)) != null);
         }
         private bool IsUrlMalicious(string uri)
         {
-            return (_maliciousDomains.FirstOrDefault(uri.EndsWith) != null);
+            return (_maliciousDomains.FirstOrDefault(d => uri.Equals(d) || uri.EndsWith("." + d)) != null);
         }
     }
 }
