@@ -80,17 +80,18 @@ namespace ElreRo.Hub.Comunication.ServiceService
         }
 
         /// <summary>
-        /// Blocks until settings arrive, retrying every 100 ms by recursion; if settings never
-        /// come, the stack keeps growing.
+        /// Blocks until settings arrive, retrying every 100 ms in a loop.
         /// </summary>
         public SettingsModel GetSettings()
         {
-            lock (_settingsLock)
-                if (_settings != null)
-                    return _settings;
-            FileLogger.Log(LogType.IMPORTANT_INFO, "SsClient.GetSettings no settings retry");
-            Task.Delay(100).Wait();
-            return GetSettings();
+            while (true)
+            {
+                lock (_settingsLock)
+                    if (_settings != null)
+                        return _settings;
+                FileLogger.Log(LogType.IMPORTANT_INFO, "SsClient.GetSettings no settings retry");
+                Task.Delay(100).Wait();
+            }
         }
         /// <summary>
         /// Only the first non-null settings start the engine; if that fails, settings are cleared
