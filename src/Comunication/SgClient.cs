@@ -99,8 +99,17 @@ namespace ElreRo.Hub.Comunication
             {
                 Ready = true;
                 FileLogger.Log(LogType.FILE, "SgClient Init comunication alive sending empty envelopes");
-                // Probe envelope: a throw here propagates out of Init while service stays set.
-                service.EnvelopeToServer(new Envelope());//send empty envelop to test if server alive
+                // Probe envelope: a throw drops the service and hands control back to the init timer.
+                try
+                {
+                    service.EnvelopeToServer(new Envelope());//send empty envelop to test if server alive
+                }
+                catch (Exception)
+                {
+                    service = null;
+                    RestartInit();
+                    return;
+                }
                 await Task.Delay(1000);
                 // If the sender loop has ever run, stop it and wait for Enabled to drop before
                 // starting it again, so only one sender chain is active.
