@@ -46,8 +46,7 @@ namespace ElreRo.Hub.EngineGate
             try
             {
                 // Also catches exceptions thrown while waiting; it then returns the preset
-                // Result0, and the cast throws if that is null for a value type T or of another
-                // type.
+                // Result0 when it is a T, and otherwise default(T).
                 while (SsServer.Instance == null || !SsServer.Instance?.Ready() == true)
                 {
                     Task.Delay(10).Wait();
@@ -57,7 +56,7 @@ namespace ElreRo.Hub.EngineGate
             {
                 AppCenterHelper.TrackError(
                     new ApplicationException($"StartTask:{task.Type} failed to wait for ready:{waitReadyEx}"), null);
-                return (T) task.Result0;
+                return task.Result0 is T ? (T)task.Result0 : default(T);
             }
             // we check callbacks
             if (task.Param0 is IntPtr)
@@ -81,7 +80,7 @@ namespace ElreRo.Hub.EngineGate
                 var readyAfter = SsServer.Instance?.Ready() == true;
                 AppCenterHelper.TrackError(
                     new ApplicationException($"StartTask:{task.Type} failed to get response (rb:{lastReady}   ra:{readyAfter}):{callEx}"), null);
-                return (T) task.Result0;
+                return task.Result0 is T ? (T)task.Result0 : default(T);
             }
             // The reply's Result0 is preferred; otherwise the request's preset Result0 is used,
             // and otherwise default(T).
