@@ -18,26 +18,24 @@ namespace ElreRo.Hub.EngineGate
         public int ScannerId { get; private set; }
 
         Common.Comunication.Enums.OndemandScanType _scanType;
-        ScanerMode _scanerMode;
+        ScanerMode? _scanerMode;
 
         public ScannerWrap(int scannerId, Common.Comunication.Enums.OndemandScanType scanType)
         {
             _scanType = scanType;
             ScannerId = scannerId;
-            // With an empty SDK setting no scanner is created, Created stays false, and
-            // _scanerMode keeps its default value.
+            // With an empty SDK setting no scanner is created and Created stays false.
             if (string.IsNullOrEmpty(DbClient.Instance.GetSettings().SDK))
             {
                 return;
             }
-            // Path is set before creation so the first Path scan does not resend settings;
-            // setScanerMode sends only on a change.
-            _scanerMode = ScanerMode.Path;
             InitScannerEngine();
         }
 
         void InitScannerEngine()
         {
+            // No mode yet: the first scan of a new or rebuilt scanner sends its mode's settings.
+            _scanerMode = null;
             Created = EngineServer.StartTask<bool>(
                 new EngineTask
                 {
