@@ -47,7 +47,7 @@ namespace ElreRo.Hub.EngineGate
                 );
         }
 
-        public void ScanPath(string path, ScanerMode? scanMode = null)
+        public void ScanPath(string path, ScanerMode? scanMode = null, bool rebuilt = false)
         {
             // Bussy clears only on the background thread after the scan, so callers can poll it.
             Bussy = true;
@@ -65,11 +65,11 @@ namespace ElreRo.Hub.EngineGate
                 }
                 ,  0);
                 // A Failed status means the scanner is rebuilt and the same path scanned again,
-                // with no limit on how many times.
-                if (task.Status == EngineTaskStatus.Failed)
+                // once.
+                if (task.Status == EngineTaskStatus.Failed && !rebuilt)
                 {
                     InitScannerEngine();
-                    ScanPath(path, scanMode);
+                    ScanPath(path, scanMode, true);
                     return;
                 }
                 Bussy = false;
