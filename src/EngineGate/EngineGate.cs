@@ -139,7 +139,7 @@ namespace ElreRo.Hub.EngineGate
 			{
 					if (_shared == null)
 					{
-						 _shared = new EngineGate();
+						 System.Threading.Interlocked.CompareExchange(ref _shared, new EngineGate(), null);
 					}
 
 				 return _shared;
