@@ -202,6 +202,11 @@ public class ServicesTests
             Assert.Equal(fetched == 1, DateTime.Now - s.LastKeysUpdate < TimeSpan.FromMinutes(1));
         }
         Settings(s => s.SDK = s.ARW = s.URL = s.DCI = "test-key");
+        // With the web services down the start is not held up; the keys stay.
+        Settings(s => s.LastKeysUpdate = DateTime.Now.AddHours(-hoursAgo));
+        Assert.True(Task.Run(() => new SettingsSheduler()).Wait(5000));
+        Assert.Equal("test-key", DbClient.Instance.GetSettings().SDK);
+        Settings(s => s.LastKeysUpdate = DateTime.Now);
     }
 
     // Loads the served browser data and makes a profile; the user is a rooted path, which Helper's

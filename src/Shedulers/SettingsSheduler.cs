@@ -31,6 +31,7 @@ namespace ElreRo.Hub.Shedulers
             TryCatch.Exec(() =>
             {
                 FileLogger.Log(LogType.FILE_ONLY, "SettingsSheduler timer_Elapsed");
+                _timer.Interval = 60 * 60 * 1000;
                 var settings = DbClient.Instance.GetSettings();
                 // A missing timestamp counts as never updated, so the first run always fetches.
                 var lastKeysUpdate = settings.LastKeysUpdate ?? DateTime.MinValue;
@@ -43,10 +44,9 @@ namespace ElreRo.Hub.Shedulers
                 var webKeys = (new WebClient()).GetSettings();
                 if (webKeys == null)
                 {
-                    // On a null reply it waits 10 seconds and retries by recursion; this repeats
-                    // for as long as the service returns null.
-                    System.Threading.Tasks.Task.Delay(10000).Wait();
-                    timer_Elapsed(null,null);
+                    // On a null reply the timer retries in 10 seconds (each run sets the hour back
+                    // first); this repeats for as long as the service returns null.
+                    _timer.Interval = 10000;
                     return;
                 }
                 // Formatting with "{0}" turns a null value into an empty string instead of
