@@ -65,6 +65,10 @@ public class FileCounterTests : IDisposable
         var removed = WaitFor(e => e.Type == MessageType.RemoveBigFilesResponse).GetData<BigFileResponse>();
         Assert.Equal(new[] { big }, removed.RemovedPaths);
         Assert.False(File.Exists(big));
+
+        Send(station, MessageType.StartRequest, null); // no request: the scan fails and says so
+        WaitFor(e => e.Type == MessageType.Error);
+        WaitFor(Done);
     }
 
     [Fact]
@@ -97,6 +101,10 @@ public class FileCounterTests : IDisposable
         Send(station, MessageType.RemoveRequest, new DuplicatesRequest { Paths = new List<string> { copy } });
         Assert.Equal(new[] { copy }, WaitFor(e => e.Type == MessageType.RemoveResponse).GetData<DuplicatesResponse>().RemovedPaths);
         Assert.False(File.Exists(copy));
+
+        Send(station, MessageType.StartRequest, null); // no request: the search fails and says so
+        WaitFor(e => e.Type == MessageType.Error);
+        WaitFor(Done);
     }
 
     [Fact]

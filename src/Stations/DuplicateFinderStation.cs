@@ -352,6 +352,11 @@ namespace ElreRo.Hub.Stations
         }
         private void _bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                FileLogger.Log(LogError, $"{Station}:Exception at _bw_DoWork :{e.Error}");
+                Report(GetEnvelopeBase($"Exception at _bw_DoWork:{e.Error}", MessageType.Error));
+            }
         }
 
         private CcFile CreateDuplicateAvFile(IEnumerable<CcFile> files)
