@@ -61,7 +61,7 @@ namespace ElreRo.Hub.Stations
         {
           float c = _fileCounter.GetFileCount();
           float b = _bigFileCounter.getFileCount();
-          var prog = 100f * b / c;
+          var prog = c == 0 ? 0 : 100f * b / c;
           
           var envelope = GetEnvelopeBase(new BigFileResponse { CurrentFile = _bigFileCounter.GetCurrentFile(), Progress = prog });
           envelope.Type = MessageType.Progress;

@@ -61,7 +61,7 @@ namespace ElreRo.Hub.Stations
             {
                 float C = _fileCounter.GetFileCount();
                 float c = _duplicatesFinder.getFileCount();
-                _progress = (c * 100 / C);
+                _progress = C == 0 ? 0 : (c * 100 / C);
                 _progress = _progress * 0.2f;
                 Envelope responseEnvelope = GetEnvelopeBase(new DuplicatesResponse()
                 {
