@@ -196,20 +196,27 @@ namespace ElreRo.Hub.Stations
         private void ReportProgress(DuplicatesResponse duplicatesResponse, List<string> currentGroupFiles)
         {
             int lastIndex = -1;
-            int lastHashCode = currentGroupFiles.GetHashCode();
+            int lastHashCode = 0;
             while (GetStatus() == StationStatus.Working)
             {
-                int hashCode = currentGroupFiles.GetHashCode();
-                if (lastHashCode == hashCode)
+                lock (currentGroupFiles)
                 {
-                    lastIndex++;
-                    if(lastIndex >= currentGroupFiles.Count)
-                        lastIndex = 0;
-                    if (lastIndex < currentGroupFiles.Count)
-                        duplicatesResponse.CurrentFile = currentGroupFiles[lastIndex];
+                    // A file is in one size group only, so the group's first path tells the groups apart.
+                    int hashCode = (currentGroupFiles.FirstOrDefault() ?? "").GetHashCode();
+                    if (lastHashCode == hashCode)
+                    {
+                        lastIndex++;
+                        if(lastIndex >= currentGroupFiles.Count)
+                            lastIndex = 0;
+                        if (lastIndex < currentGroupFiles.Count)
+                            duplicatesResponse.CurrentFile = currentGroupFiles[lastIndex];
+                    }
+                    else
+                    {
+                        lastIndex = -1;
+                        lastHashCode = hashCode;
+                    }
                 }
-                else
-                    lastIndex = -1;
                 FileLogger.Log(LogDebug ,$"{duplicatesResponse.Progress}%   {duplicatesResponse.CurrentFile} ");
                 Envelope o = GetEnvelopeBase(duplicatesResponse);
                 o.Type = MessageType.OperationProgress;
@@ -249,8 +256,11 @@ namespace ElreRo.Hub.Stations
                 {
                     if (_stop)
                         break;
-                    currentGroupFiles.Clear();
-                    currentGroupFiles.AddRange(groupe.Files.Select(f => f.FullPath));
+                    lock (currentGroupFiles)
+                    {
+                        currentGroupFiles.Clear();
+                        currentGroupFiles.AddRange(groupe.Files.Select(f => f.FullPath));
+                    }
                     var duplicates = GetDuplicates(groupe);
                     if (duplicates.Any())
                     {
