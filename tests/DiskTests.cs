@@ -80,6 +80,8 @@ public class DiskTests
         _hub.WaitFor(e => e.Sender == Station.FolderScanStation && e.StationStatus == StationStatus.Stopped); // after the history is saved
         Assert.Equal(new[] { disk }, DbClient.Instance.GetHistory().Paths);
         Directory.Delete(disk, true);
+        Assert.Contains(During(6), e => e.Sender == Station.RemovableDisk && Data<RemovableDiskResponse>(e) is RemovableDiskResponse r
+            && r.Action == RemovableDiskAction.Remove && r.DiskPath == disk); // the removal, with the path found at the insert
     }
 
     /// <summary>Starts the rootkit scan of the folders, then calls started; the station's envelopes until it is back to Ready.</summary>

@@ -6,6 +6,7 @@ namespace ElreRo.Hub.Stations
     using ElreRo.Common.Comunication.Response;
     using ElreRo.Common.Logs;
     using System;
+    using System.Collections.Concurrent;
     using System.ComponentModel;
     using System.Linq;
     using System.Management;
@@ -20,6 +21,9 @@ namespace ElreRo.Hub.Stations
     {
         private ManagementEventWatcher _insertWatcher;
         private ManagementEventWatcher _removeWatcher;
+        // The drive letter found at each hub's insert, by the last segment of its PNPDeviceID: at its
+        // removal the disk is gone and the lookup finds no letter.
+        private readonly ConcurrentDictionary<string, string> _diskLetters = new ConcurrentDictionary<string, string>();
 
         public RemovableDiskStation() : base()
         {
@@ -131,7 +135,7 @@ namespace ElreRo.Hub.Stations
             if(string.IsNullOrEmpty(logicalDiskLetter))
             {
                 // At most three retries, about three seconds in all, and only for inserts; a
-                // removal with no letter is dropped without a report.
+                // removal with no letter (none kept from its insert) is dropped without a report.
                 if(action == RemovableDiskAction.Insert && retry < 3)
                 {
                     // Blocks the event thread during the wait, so later events queue behind this
@@ -199,6 +203,7 @@ namespace ElreRo.Hub.Stations
                                     // Takes the first logical disk name found, for example "E:";
                                     // other partitions of the same disk are not reported.
                                     result = $"{logicalDisk["Name"]}";
+                                    _diskLetters[pnpDeviceId] = result;
                                     // Returns from the lambda only, which ends all three loops;
                                     // result is then returned by the outer method.
                                     return;
@@ -207,10 +212,12 @@ namespace ElreRo.Hub.Stations
                             }
                         }
                     }
-                    result = String.Empty;
+                    // Not found: a removed disk, whose letter was kept at its insert.
+                    _diskLetters.TryRemove(pnpDeviceId, out result);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    FileLogger.Log(LogError, $"{this.Station}:Exception at RemovableDiskStation.GetUSBDeviceLetter :{ex}");
                     result = String.Empty;
                 }
                 
