@@ -40,7 +40,10 @@ namespace ElreRo.Hub.Stations
                 SetStatus(StationStatus.Starting);
                 wList = Common.Database.DbClient.Instance.GetWhiteList();
             },
-            null,
+            ex =>
+            {
+                FileLogger.Log(LogError, $"{Station}StartRequest Exception :{ex}");
+            },
             () =>
             {
                 // Sends the list along with the Idle status, so starting doubles as a request for
@@ -88,7 +91,10 @@ namespace ElreRo.Hub.Stations
                 Common.Database.DbClient.Instance.RemoveFromWhiteList(data);
                 wList = Common.Database.DbClient.Instance.GetWhiteList();
             },
-            null,
+            ex =>
+            {
+                FileLogger.Log(LogError, $"{Station}WhiteListRemove Exception :{ex}");
+            },
             () =>
             {
                 SetStatus(StationStatus.Idle, wList);
