@@ -61,7 +61,7 @@ namespace ElreRo.Hub.Stations
         {
           float c = _fileCounter.GetFileCount();
           float b = _bigFileCounter.getFileCount();
-          var prog = 100f * b / c;
+          var prog = c == 0 ? 0 : 100f * b / c;
           
           var envelope = GetEnvelopeBase(new BigFileResponse { CurrentFile = _bigFileCounter.GetCurrentFile(), Progress = prog });
           envelope.Type = MessageType.Progress;
@@ -147,6 +147,11 @@ namespace ElreRo.Hub.Stations
     private void _bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
       var res = _bigFileCounter.GetFiles();
+      if (e.Error != null)
+      {
+        FileLogger.Log(LogError, $"{Station}:Exception at _bw_DoWork :{e.Error}");
+        Report(GetEnvelopeBase($"Exception at _bw_DoWork:{e.Error}", MessageType.Error));
+      }
       FileLogger.Log(LogDebug, $"{Station}: status {GetStatus()} to Stoped");
       SetStatus(StationStatus.Stopped, res);
 
