@@ -21,7 +21,7 @@ namespace ElreRo.Hub.Stations
     {
         private ManagementEventWatcher _insertWatcher;
         private ManagementEventWatcher _removeWatcher;
-        // The drive letter found at each hub's insert, by the last segment of its PNPDeviceID: at its
+        // The drive letter found at each disk's insert, by the last segment of its PNPDeviceID: at its
         // removal the disk is gone and the lookup finds no letter.
         private readonly ConcurrentDictionary<string, string> _diskLetters = new ConcurrentDictionary<string, string>();
 
