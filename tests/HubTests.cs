@@ -33,8 +33,9 @@ public class Hub
         DbClient.Instance.SaveSettings(settings);
         SgServer = ElreRo.Hub.Program.Start();
         new SgClient().EnvelopeReceived += (s, e) => Received.Add(e);
-        // The engine's real time and web protection starts block until stopped: stopped here so the runner can unload.
-        AppDomain.CurrentDomain.DomainUnload += (s, e) => { ElreRo.Hub.EngineGate.EngineGate.UnloadRtEngine(); ElreRo.Hub.EngineGate.EngineGate.StopWEBEngine(); };
+        // The engine's real time and web protection starts block until stopped, and the on-demand station's CPU timer
+        // re-arms itself (a pass left waiting held the unload once): stopped here so the runner can unload.
+        AppDomain.CurrentDomain.DomainUnload += (s, e) => { ElreRo.Hub.EngineGate.EngineGate.UnloadRtEngine(); ElreRo.Hub.EngineGate.EngineGate.StopWEBEngine(); GetStation<ElreRo.Hub.Stations.OnDemandScanStation>().Dispose(); Task.Delay(200).Wait(); };
     }
 
     /// <summary>The hub's running station of type T.</summary>
