@@ -161,13 +161,13 @@ namespace ElreRo.Hub.Stations
                 FileLogger.Log(LogDebug, $"{Station}:GetDublicateItemIds profided ids list is empty");
                 return dublicatedIds;
             }
-            if (!CloneQuarFiles().Any())
+            if (_quarFiles.Count == 0)
             {
                 FileLogger.Log(LogDebug, $"{Station}:GetDublicateItemIds start EngineTaskType.QuarantineAskForQuarantinedFiles");
                 EngineServer.StartTask(EngineTaskType.QuarantineAskForQuarantinedFiles);
                 FileLogger.Log(LogDebug, $"{Station}:GetDublicateItemIds start EngineTaskType.QuarantineAskForQuarantinedFiles FINISHED");
             }
-            if (!CloneQuarFiles().Any())
+            if (_quarFiles.Count == 0)
             {
                 FileLogger.Log(LogDebug, $"{Station}:GetDublicateItemIds _quarFiles empty");
                 return dublicatedIds;
@@ -726,9 +726,10 @@ namespace ElreRo.Hub.Stations
 
         private void CreateFolders(List<string> ids)
         {
+            var quarFiles = CloneQuarFiles();
             ids.ForEach(id =>
             {
-                var quar = CloneQuarFiles().FirstOrDefault(q => q.Id == id);
+                var quar = quarFiles.FirstOrDefault(q => q.Id == id);
                 if (quar != null)
                 {
                     string folder = string.Empty;
