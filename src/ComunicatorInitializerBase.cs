@@ -115,12 +115,12 @@ namespace ElreRo.Hub
         /// </summary>
         public ServiceHost InitServerHost<T>(T service, int retry = 0)
         {
-            // Step 2 Create a service host.
+            // Create a service host.
             try
             {
                 ServiceHost serviceHost = new ServiceHost(service, new[] { new Uri(Address()) });
 
-                // Step 3 Add a service endpoint to the service host.
+                // Add a service endpoint to the service host.
                 serviceHost.AddServiceEndpoint(typeof(T), GetPipe(), ryp9());
 
 
@@ -142,7 +142,7 @@ namespace ElreRo.Hub
                     FileLogger.Log(LogType.FILE, "serviceHost.UnknownMessageReceived");
                 };
 
-                // Step 4 Open the service host to start listening for messages.
+                // Open the service host to start listening for messages.
                 serviceHost.Open();
                 return serviceHost;
             }
@@ -166,15 +166,15 @@ namespace ElreRo.Hub
         /// </summary>
         public ServiceHost InitServerHostMulti(System.Type type, int retry = 0)
         {
-            // Step 2 Create a service host.
+            // Create a service host.
             try
             {
                 ServiceHost serviceHost = new ServiceHost(type, new[] { new Uri(Address()) });
 
-                // Step 3 Add a service endpoint to the service host.
+                // Add a service endpoint to the service host.
                 serviceHost.AddServiceEndpoint(type, GetPipe(), ryp9());
 
-                // Step 4 Open the service host to start listening for messages.
+                // Open the service host to start listening for messages.
                 serviceHost.Open();
                 return serviceHost;
             }
