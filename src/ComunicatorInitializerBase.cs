@@ -46,30 +46,30 @@ namespace ElreRo.Hub
         /// </summary>
         public ISsServer GetSsServer(IClient client)
         {
-            ISsServer client2 = null;
+            ISsServer server = null;
             TryCatch.Exec(() =>
             {
                 _context = new InstanceContext(client);
                 // The client address is base + "/" + endpoint name, the same pair InitServerHost
                 // registers, so the two sides meet on the same pipe.
                 var channelFactory = new DuplexChannelFactory<ISsServer>(_context, GetPipe(), new EndpointAddress(Address() + "/" + ryp9()));
-                client2 = channelFactory.CreateChannel();
+                server = channelFactory.CreateChannel();
                 try
                 {
-                    client2.ConnectToServer();
+                    server.ConnectToServer();
                 }
                 catch
                 {
                     // A failed handshake is reported as null rather than thrown.
-                    client2 = null;
+                    server = null;
                 }
             },
             (ex) =>
             {
-                client2 = null;
+                server = null;
             });
 
-            return client2;
+            return server;
         }
 
         /// <summary>
@@ -77,27 +77,27 @@ namespace ElreRo.Hub
         /// </summary>
         public ISgServer GetSgServer(IClient client)
         {
-            ISgServer client2 = null;
+            ISgServer server = null;
             TryCatch.Exec(() =>
             {
                 _context = new InstanceContext(client);
                 var channelFactory = new DuplexChannelFactory<ISgServer>(_context, GetPipe(), new EndpointAddress(Address() + "/" + ryp9()));
-                client2 = channelFactory.CreateChannel();
+                server = channelFactory.CreateChannel();
                 try
                 {
-                    client2.ConnectToServer();
+                    server.ConnectToServer();
                 }
                 catch
                 {
-                    client2 = null;
+                    server = null;
                 }
             },
             (ex) =>
             {
-                client2 = null;
+                server = null;
             });
 
-            return client2;
+            return server;
         }
 
         public bool IsComunicationAlive()
