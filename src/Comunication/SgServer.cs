@@ -226,14 +226,14 @@ namespace ElreRo.Hub.Comunication
 
                 foreach (var p in Process.GetProcessesByName("ElreRo"))
                 {
-                    FileLogger.Log(LogType.DEBUG, $"SgServer found process {"ElreRo"} pid:{p.Id}");
+                    FileLogger.Log(LogType.DEBUG, $"SgServer found process ElreRo pid:{p.Id}");
                     if (_guiInfo == null || _guiInfo.GuiProcessId != p.Id)
                         p.Kill();
                 }
 
                 foreach (var p in Process.GetProcessesByName("ElreRo.exe"))
                 {
-                    FileLogger.Log(LogType.DEBUG, $"SgServer found process {"ElreRo.exe"} pid:{p.Id}");
+                    FileLogger.Log(LogType.DEBUG, $"SgServer found process ElreRo.exe pid:{p.Id}");
                     if(_guiInfo == null || _guiInfo.GuiProcessId != p.Id)
                         p.Kill();
                 }
