@@ -187,11 +187,11 @@ namespace ElreRo.Hub.Comunication
                 });
                 FileLogger.Log(LogType.DEBUG, $"SgServer STOP sent to stations");
 
-                bool canWaitMore;
+                bool doneWaiting;
                 var waiteFrom = DateTime.Now;
                 do
                 {
-                    canWaitMore = true;
+                    doneWaiting = true;
                     foreach (var station in _stations)
                     {
                         if ((DateTime.Now - waiteFrom).TotalSeconds > 30.0)
@@ -204,13 +204,13 @@ namespace ElreRo.Hub.Comunication
                         {
                             FileLogger.Log(LogType.DEBUG, $"SgServer {station.Station} is not stopped");
 
-                            canWaitMore = false;
+                            doneWaiting = false;
                             Task.Delay(500).Wait();
                             break;
                         }
                     }
                 }
-                while (!canWaitMore);
+                while (!doneWaiting);
 
                 ShellHelper.ExecCmd(Constants.BasePath, "/c fltmc unload gzflt");
                 FileLogger.Log(LogType.DEBUG, $"SgServer STOP Stopped all stations");
