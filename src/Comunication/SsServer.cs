@@ -40,7 +40,7 @@ namespace ElreRo.Hub.Comunication
 
             FileLogger.Log(LogType.DEBUG, $"SsServer constructor start");
 
-            var result = FileUtil.IsEnoughtDiskSpace();
+            FileUtil.IsEnoughtDiskSpace();
 
             Microsoft.Win32.SystemEvents.SessionEnding += (s, e) => {
                 Stop();
