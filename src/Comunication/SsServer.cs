@@ -79,7 +79,7 @@ namespace ElreRo.Hub.Comunication
         {
             FileLogger.Log(LogType.ERROR, $"SsServer.ConnectToServer start");
             // The engine host runs in this process: its request-reply calls go to it directly.
-            _ssClient = (ISsClient)ServiceService.SsClient.Instance ?? OperationContext.Current.GetCallbackChannel<ISsClient>();
+            _ssClient = ServiceService.SsClient.Instance ?? OperationContext.Current.GetCallbackChannel<ISsClient>();
             FileLogger.Log(LogType.ERROR, $"SsServer.UpdateSettings start");
             _ssClient.UpdateSettings(DbClient.Instance.GetSettings().JsonSerialize());
             FileLogger.Log(LogType.ERROR, $"SsServer.UpdateSettings end");
