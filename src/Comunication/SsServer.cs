@@ -112,7 +112,7 @@ namespace ElreRo.Hub.Comunication
                     }
                     else
                         result = _ssClient?.ToClientAsyncCall(task).GetAwaiter().GetResult();
-                    return result ?? null;
+                    return result;
                 }
                 catch (Exception ex)
                 {
@@ -134,14 +134,14 @@ namespace ElreRo.Hub.Comunication
                         try
                         {
                             _messagesSemaphore.WaitOne();
-                            return _ssClient?.ToClient(task) ?? null;
+                            return _ssClient?.ToClient(task);
                         }
                         finally
                         {
                             _messagesSemaphore.Release();
                         }
                     }
-                    return _ssClient?.ToClient(task) ?? null;
+                    return _ssClient?.ToClient(task);
                 }
                 catch (Exception ex)
                 {
