@@ -99,13 +99,13 @@ namespace ElreRo.Hub.Comunication.ServiceService
         /// </summary>
         public void UpdateSettings(string settingsJson)
         {
-            bool r;
+            bool hadNoSettings;
             lock(_settingsLock)
             {
-                r = _settings == null;
+                hadNoSettings = _settings == null;
                 _settings = Serializer.JsonDeserialize<SettingsModel>(settingsJson);
             }
-            if (r && _settings != null)
+            if (hadNoSettings && _settings != null)
             {
                 Ready = this.engineClient.InitEngine();
                 if (!Ready)
