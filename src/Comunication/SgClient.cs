@@ -21,7 +21,7 @@ namespace ElreRo.Hub.Comunication
         SgComunicatorInitializer _comunicator = null;
         Timer _initTimer = null;
         Timer _senderTimer = null;
-        object _envelopesToSendLock = new object();
+        object _restartInitLock = new object();
         ConcurrentQueue<Envelope> _envelopesToSend = new ConcurrentQueue<Envelope>();
         bool _sendTimerStarted = false;
         public static bool Ready { get; private set; }
@@ -209,7 +209,7 @@ namespace ElreRo.Hub.Comunication
         {
             // Lock makes the check of Enabled and the Start one step, so two callers cannot both
             // start the init timer.
-            lock (_envelopesToSendLock)
+            lock (_restartInitLock)
             {
                 if (service == null && !_initTimer.Enabled) _initTimer.Start();
             }

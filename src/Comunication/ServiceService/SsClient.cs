@@ -25,7 +25,7 @@ namespace ElreRo.Hub.Comunication.ServiceService
         ISsServer server = null;
         SsComunicatorInitializer _comunicator = null;
         Timer _initTimer = null;
-        object _envelopesToSendLock = new object();
+        object _restartInitLock = new object();
         object _settingsLock = new object();
         public static bool Ready { get; private set; }
         public static SsClient Instance;
@@ -116,7 +116,7 @@ namespace ElreRo.Hub.Comunication.ServiceService
         }
         private void RestartInit()
         {
-            lock (_envelopesToSendLock)
+            lock (_restartInitLock)
             {
                 if (server == null && !_initTimer.Enabled) _initTimer.Start();
             }
