@@ -49,10 +49,7 @@ namespace ElreRo.Hub.Comunication
             _initTimer.Elapsed += (s, e) =>
             {
                 FileLogger.Log(LogType.FILE, "SgClient _initTimer.Elapsed ");
-                new Action(() =>
-                {
-                    Init();
-                })();
+                Init();
             };
             _initTimer.AutoReset = false;
             // Connection attempts retry every 2 seconds; AutoReset is off, so RestartInit must
