@@ -30,7 +30,6 @@ namespace ElreRo.Hub.EngineGate
             // returns at once.
             if (task.Param0 is IntPtr)
             {
-                IntPtr callPtr = (IntPtr)task.Param0;
                 return;
             }
 
@@ -61,7 +60,6 @@ namespace ElreRo.Hub.EngineGate
             // we check callbacks
             if (task.Param0 is IntPtr)
             {
-                IntPtr callPtr = (IntPtr)task.Param0;
                 return (T)task.Result0;
             }
             // task without callback to client
@@ -106,7 +104,6 @@ namespace ElreRo.Hub.EngineGate
 
             if (task.Param0 is IntPtr)
             {
-                IntPtr callPtr = (IntPtr)task.Param0;
                 return task;
             }
 
@@ -130,7 +127,6 @@ namespace ElreRo.Hub.EngineGate
 
             if (task.Param0 is IntPtr)
             {
-                IntPtr callPtr = (IntPtr)task.Param0;
                 return task;
             }
 
