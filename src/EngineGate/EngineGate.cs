@@ -323,7 +323,7 @@ namespace ElreRo.Hub.EngineGate
 							0,
 							0,
 							0,
-							settings.EnableScanActions ?  (int)settings.ScanAction : 0, 
+							settings.EnableScanActions ?  settings.ScanAction : 0, 
 							scannerId);
 					if(scannerPtr != IntPtr.Zero)
 					{
@@ -547,7 +547,7 @@ namespace ElreRo.Hub.EngineGate
 				// Real-time scanning is reported as enabled only when it is switched on and no
 				// pause end time is set.
 				var rtEnabled = (settings.RealTimeScanEnabled && !settings.RealTimePausedTill.HasValue) ? 1 : 0;
-				SetRTSettings(arw, smartScan,scanArc, scanMail, deepScan, (int)scanAction, mainPid, licensed,rtEnabled);
+				SetRTSettings(arw, smartScan,scanArc, scanMail, deepScan, scanAction, mainPid, licensed,rtEnabled);
 			});
 			FileLogger.Log(LogType.FILE,"EngineGate:PrepareRealTime END");
 			return true;

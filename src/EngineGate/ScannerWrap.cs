@@ -130,7 +130,7 @@ namespace ElreRo.Hub.EngineGate
                         settings.ScanCookies ? 1 : 0,
                         settings.ScanRegistry ? 1 : 0,
                         settings.ScanProcesses ? 1 : 0,
-                        settings.EnableScanActions ? (int)settings.ScanAction : 0);
+                        settings.EnableScanActions ? settings.ScanAction : 0);
                     break;
                 case ScanerMode.Retry:
                     // Retry mode turns off smart scan, the extra system areas, and the scan
@@ -154,7 +154,7 @@ namespace ElreRo.Hub.EngineGate
                         0,
                         0,
                         0,
-                        settings.EnableScanActions ? (int)settings.ScanAction : 0);
+                        settings.EnableScanActions ? settings.ScanAction : 0);
                     break;
             }
         }
