@@ -527,10 +527,10 @@ namespace ElreRo.Hub.EngineGate
 				var pid = 0;
 				// The main PID is the first process named ElreRo.WinService, or 0 when none is
 				// running.
-				var comboPophArr = System.Diagnostics.Process.GetProcessesByName("ElreRo.WinService");
-				if (comboPophArr.Length > 0)
+				var serviceProcesses = System.Diagnostics.Process.GetProcessesByName("ElreRo.WinService");
+				if (serviceProcesses.Length > 0)
 				{
-					pid = comboPophArr[0].Id;
+					pid = serviceProcesses[0].Id;
 				}
 	
 				var arw = settings.ARW;
