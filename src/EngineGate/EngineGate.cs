@@ -524,13 +524,13 @@ namespace ElreRo.Hub.EngineGate
 
 			RunActionOnThread(() =>
 			{
-				var pid = 0;
+				var mainPid = 0;
 				// The main PID is the first process named ElreRo.WinService, or 0 when none is
 				// running.
 				var serviceProcesses = System.Diagnostics.Process.GetProcessesByName("ElreRo.WinService");
 				if (serviceProcesses.Length > 0)
 				{
-					pid = serviceProcesses[0].Id;
+					mainPid = serviceProcesses[0].Id;
 				}
 	
 				var arw = settings.ARW;
@@ -542,7 +542,6 @@ namespace ElreRo.Hub.EngineGate
 				var scanAction = settings.ScanAction;
 
 
-				var mainPid = pid;
 				var licensed = settings.IsPremiumFeaturesAvailable() ? 1 : 0;
 				// Real-time scanning is reported as enabled only when it is switched on and no
 				// pause end time is set.
