@@ -810,9 +810,9 @@ namespace ElreRo.Hub.EngineGate
 			float downloaded = 0;
 			RunActionOnThread(() =>
 			{
-				GetProgress(out var to, out var d);
-				total = to;
-				downloaded = d;
+				GetProgress(out var toDownload, out var done);
+				total = toDownload;
+				downloaded = done;
 			});
 			outTotal = total;
 			outDone = downloaded;
