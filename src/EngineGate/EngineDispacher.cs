@@ -191,7 +191,7 @@ namespace ElreRo.Hub.EngineGate
                     var testSystem =(string) task.Param1=="<System>";
                     if (testSystem)
                     {
-                        FileLogger.Log(LogType.DIAGNOSTIC, $"EngineTaskType.StartScanner system start ");
+                        FileLogger.Log(LogType.DIAGNOSTIC, "EngineTaskType.StartScanner system start ");
                     }
                     var start = DateTime.Now;
                     EngineGate.Shared.StartScanner((int)task.Param0, (string)task.Param1);
@@ -202,7 +202,7 @@ namespace ElreRo.Hub.EngineGate
                     }
                     if (testSystem)
                     {
-                        FileLogger.Log(LogType.DIAGNOSTIC, $"EngineTaskType.StartScanner system Finished ");
+                        FileLogger.Log(LogType.DIAGNOSTIC, "EngineTaskType.StartScanner system Finished ");
                     }
                     task.Status = EngineTaskStatus.Finished;
                     break;
