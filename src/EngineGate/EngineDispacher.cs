@@ -198,7 +198,7 @@ namespace ElreRo.Hub.EngineGate
                     var elapsed = (DateTime.Now - start).TotalSeconds;
                     if (elapsed > 20)
                     {
-                        FileLogger.Log(LogType.DIAGNOSTIC, $"EngineTaskType.StartScanner LONG SCANN ({elapsed:F2}s)  paths:{(string)task.Param1}");
+                        FileLogger.Log(LogType.DIAGNOSTIC, $"EngineTaskType.StartScanner LONG SCANN ({elapsed:F2}s)  paths:{task.Param1}");
                     }
                     if (testSystem)
                     {
