@@ -191,18 +191,18 @@ namespace ElreRo.Hub.EngineGate
                     var testSystem =(string) task.Param1=="<System>";
                     if (testSystem)
                     {
-                        FileLogger.Log(LogType.DIAGNOSTIC, $"EngineTaskType.StartScanner system start ");
+                        FileLogger.Log(LogType.DIAGNOSTIC, "EngineTaskType.StartScanner system start ");
                     }
                     var start = DateTime.Now;
                     EngineGate.Shared.StartScanner((int)task.Param0, (string)task.Param1);
                     var elapsed = (DateTime.Now - start).TotalSeconds;
                     if (elapsed > 20)
                     {
-                        FileLogger.Log(LogType.DIAGNOSTIC, $"EngineTaskType.StartScanner LONG SCANN ({elapsed:F2}s)  paths:{(string)task.Param1}");
+                        FileLogger.Log(LogType.DIAGNOSTIC, $"EngineTaskType.StartScanner LONG SCANN ({elapsed:F2}s)  paths:{task.Param1}");
                     }
                     if (testSystem)
                     {
-                        FileLogger.Log(LogType.DIAGNOSTIC, $"EngineTaskType.StartScanner system Finished ");
+                        FileLogger.Log(LogType.DIAGNOSTIC, "EngineTaskType.StartScanner system Finished ");
                     }
                     task.Status = EngineTaskStatus.Finished;
                     break;

@@ -323,7 +323,7 @@ namespace ElreRo.Hub.EngineGate
 							0,
 							0,
 							0,
-							settings.EnableScanActions ?  (int)settings.ScanAction : 0, 
+							settings.EnableScanActions ?  settings.ScanAction : 0, 
 							scannerId);
 					if(scannerPtr != IntPtr.Zero)
 					{
@@ -524,13 +524,13 @@ namespace ElreRo.Hub.EngineGate
 
 			RunActionOnThread(() =>
 			{
-				var pid = 0;
+				var mainPid = 0;
 				// The main PID is the first process named ElreRo.WinService, or 0 when none is
 				// running.
-				var comboPophArr = System.Diagnostics.Process.GetProcessesByName("ElreRo.WinService");
-				if (comboPophArr.Length > 0)
+				var serviceProcesses = System.Diagnostics.Process.GetProcessesByName("ElreRo.WinService");
+				if (serviceProcesses.Length > 0)
 				{
-					pid = comboPophArr[0].Id;
+					mainPid = serviceProcesses[0].Id;
 				}
 	
 				var arw = settings.ARW;
@@ -542,12 +542,11 @@ namespace ElreRo.Hub.EngineGate
 				var scanAction = settings.ScanAction;
 
 
-				var mainPid = pid;
 				var licensed = settings.IsPremiumFeaturesAvailable() ? 1 : 0;
 				// Real-time scanning is reported as enabled only when it is switched on and no
 				// pause end time is set.
 				var rtEnabled = (settings.RealTimeScanEnabled && !settings.RealTimePausedTill.HasValue) ? 1 : 0;
-				SetRTSettings(arw, smartScan,scanArc, scanMail, deepScan, (int)scanAction, mainPid, licensed,rtEnabled);
+				SetRTSettings(arw, smartScan,scanArc, scanMail, deepScan, scanAction, mainPid, licensed,rtEnabled);
 			});
 			FileLogger.Log(LogType.FILE,"EngineGate:PrepareRealTime END");
 			return true;
@@ -811,9 +810,9 @@ namespace ElreRo.Hub.EngineGate
 			float downloaded = 0;
 			RunActionOnThread(() =>
 			{
-				GetProgress(out var to, out var d);
-				total = to;
-				downloaded = d;
+				GetProgress(out var toDownload, out var done);
+				total = toDownload;
+				downloaded = done;
 			});
 			outTotal = total;
 			outDone = downloaded;
