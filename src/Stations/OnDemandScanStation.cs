@@ -919,8 +919,7 @@ namespace ElreRo.Hub.Stations
 
                 };
                 _progres = report.Progres.Value;
-                  Envelope env = GetEnvelopeBase(report);
-                Report(env);
+                Report(GetEnvelopeBase(report));
             }
             catch (Exception ex)
             {
