@@ -470,7 +470,7 @@ namespace ElreRo.Hub.Stations
                 // land in the holder after the file scan has begun.
                 Task.Run(() =>
                 {
-                    if (Enumerable.Any(pathListToScan) && _onDemandModel.ScanType != OndemandScanType.Quick)
+                    if (pathListToScan.Any() && _onDemandModel.ScanType != OndemandScanType.Quick)
                     {
                         _infectionsHolder.AddInfections(new BrowsersStation().GetScanResults(_onDemandModel.UserName));
                     }
@@ -552,7 +552,7 @@ namespace ElreRo.Hub.Stations
                 // can pick up work between calls.
                 if (GetStatus() != StationStatus.Started)
                 {
-                    while (Enumerable.Any(_scanners, s => s.Bussy))
+                    while (_scanners.Any(s => s.Bussy))
                     {
                         _scanners.ForEach((s) => { s.StopScan(); });
                         Task.Delay(10).Wait();
@@ -561,7 +561,7 @@ namespace ElreRo.Hub.Stations
 
                 FileLogger.Log(LogDebug, $"{Station}:_bw_DoWork out of main loop, status:{GetStatus()}");
 
-                while (Enumerable.Any(_scanners, s => s.Bussy))
+                while (_scanners.Any(s => s.Bussy))
                 {
                     Task.Delay(10).Wait();
                 }
@@ -590,7 +590,7 @@ namespace ElreRo.Hub.Stations
                 // Files the engine flagged for retry are scanned again one by one in retry mode,
                 // on a pool rebuilt from empty.
                 pathListToScan = _infectionsHolder.GetRetryFiles();
-                if (Enumerable.Any(pathListToScan))
+                if (pathListToScan.Any())
                 {
                     FileLogger.Log(LogDebug, $"{Station}:_bw_DoWork STARTING RESCAN :{GetStatus()}");
                     foreach (var rescantPath in pathListToScan)
