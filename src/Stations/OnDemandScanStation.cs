@@ -80,7 +80,6 @@ namespace ElreRo.Hub.Stations
                 // This is the delay between samples, not the sample rate. Each pass blocks for at
                 // least 50 ms, plus 500 ms per counter created in that pass.
                 _cpuCounterTimer.Interval = 10;
-                var random = new Random();
                 _cpuCounterTimer.Elapsed += (s, e) =>
                 {
                     try
