@@ -356,10 +356,9 @@ namespace ElreRo.Hub.Stations
         private void CheckForPause()
         {
             FileLogger.Log(LogDebug,$"{Station} CheckForPause ");
-            // This local reads fresh settings and hides the field, so the field is not changed
-            // here.
-            var _settings = DbClient.Instance.GetSettings();
-            if (_settings.RealTimePausedTill != null && _settings.RealTimePausedTill.Value > DateTime.Now)
+            // Fresh settings are read into a local, so the field is not changed here.
+            var settings = DbClient.Instance.GetSettings();
+            if (settings.RealTimePausedTill != null && settings.RealTimePausedTill.Value > DateTime.Now)
             {
                 FileLogger.Log(LogDebug,$"{Station} CheckForPause  FOUND valid PAUSE");
                 _pauseTimer?.Stop();
@@ -370,7 +369,7 @@ namespace ElreRo.Hub.Stations
                 };
                 // Remaining pause time in milliseconds. For example, a pause ending 90 seconds
                 // from now gives about 90000.
-                var interval = (_settings.RealTimePausedTill.Value - DateTime.Now).TotalMilliseconds;
+                var interval = (settings.RealTimePausedTill.Value - DateTime.Now).TotalMilliseconds;
                 FileLogger.Log(LogDebug,$"{Station} RtChangeType.Pause interval {interval}");
                 // System.Timers.Timer rejects intervals above int.MaxValue ms (about 24.8 days).
                 // Longer pauses get no timer, but the engine is still stopped.
@@ -388,13 +387,13 @@ namespace ElreRo.Hub.Stations
             else
             {
                 FileLogger.Log(LogDebug,
-                    $"{Station} CheckForPause  no valid PAUSE   newSettings.RealTimePausedTill:{_settings.RealTimePausedTill}");
+                    $"{Station} CheckForPause  no valid PAUSE   newSettings.RealTimePausedTill:{settings.RealTimePausedTill}");
                 // A pause that has already expired is only cleared from storage here. A start is
                 // requested only when no pause time was stored at all.
-                if (_settings.RealTimePausedTill.HasValue)
+                if (settings.RealTimePausedTill.HasValue)
                 {
-                    _settings.RealTimePausedTill = null;
-                    DbClient.Instance.SaveSettings(_settings);
+                    settings.RealTimePausedTill = null;
+                    DbClient.Instance.SaveSettings(settings);
                 }
                 else
                 {
