@@ -418,8 +418,7 @@ namespace ElreRo.Hub.Stations
         }
         private void DebugMesegesRegistratorAction(int msgType, string message)
         {
-            var mType = (MessageType)msgType;
-            FileLogger.Log(LogDebug,$"SDK:{mType}:{message}");
+            FileLogger.Log(LogDebug,$"SDK:{(MessageType)msgType}:{message}");
         }
         private void MesegesRegistrator(int msgType, string message)
         {
