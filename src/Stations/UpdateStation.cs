@@ -457,9 +457,9 @@ namespace ElreRo.Hub.Stations
          _updateProgressQueue.TryPeek(out first);
          if (_updateProgressQueue.Count > 0)
          {
-            UpdateProgressResponse r2 =  _updateProgressQueue.Last();
-            float deltaSize = r2.Downloaded - first.Downloaded;
-            TimeSpan deltaTime = r2.DateTime - first.DateTime;
+            UpdateProgressResponse last =  _updateProgressQueue.Last();
+            float deltaSize = last.Downloaded - first.Downloaded;
+            TimeSpan deltaTime = last.DateTime - first.DateTime;
             return deltaSize / (float) deltaTime.TotalSeconds;
          }
          return 0;
