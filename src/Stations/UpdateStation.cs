@@ -390,12 +390,12 @@ namespace ElreRo.Hub.Stations
                // the timer is still restarted in the finally block if the worker is busy.
                if (_installingUpdates || GetStatus() == StationStatus.Stopped)
                   return;
-               float progress, speed;
+               float progress, downloaded;
                try
                {
                   EngineTask   task    = EngineServer.StartTask(new EngineTask { Type = EngineTaskType.UpdateProgress });
                   progress = (float)task.Result1;
-                  speed    = (float)task.Result0;
+                  downloaded = (float)task.Result0;
 
                }
                catch
@@ -408,7 +408,7 @@ namespace ElreRo.Hub.Stations
                if (_updateProgressQueue.Count() > 0)
                   _updateProgressQueue.TryPeek(out lastReport);
 
-               UpdateProgressResponse pr = new UpdateProgressResponse(lastReport, progress: progress, speed);
+               UpdateProgressResponse pr = new UpdateProgressResponse(lastReport, progress: progress, downloaded);
                _updateProgressQueue.Enqueue(pr);
                // The reported speed is the average across the queued samples, not the engine's
                // instant value.
