@@ -163,8 +163,7 @@ namespace ElreRo.Hub.Stations
       {
 
          EngineInfoResponse engineInfoResponse = new EngineInfoResponse();
-         EngineGetter eg = new EngineGetter();
-         engineInfoResponse.EngineInfo = eg.Engine;
+         engineInfoResponse.EngineInfo = new EngineGetter().Engine;
          engineInfoResponse.History    = DbClient.Instance.GetHistory();
 
          return engineInfoResponse;
