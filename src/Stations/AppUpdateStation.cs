@@ -52,17 +52,17 @@ namespace ElreRo.Hub.Stations
               FileLogger.Log(LogDebug, $"{Station}:CheckUpdateAvailable");
 
               var result = _webClient.GetAppUpdateInfo();
-              var res = result.JsonDeserialize<AppUpdateEnvelopeModel>();
-              if (!IsModelValid(res))
+              var appUpdateEnvelope = result.JsonDeserialize<AppUpdateEnvelopeModel>();
+              if (!IsModelValid(appUpdateEnvelope))
               {
                 FileLogger.Log(LogError, $"{Station}:CheckUpdateAvailable UpdateNotAvailable");
                 Report(GetEnvelopeBase(new AppUpdateModel(), MessageType.RequestUpdateAvailable));
                 return;
               }
-              res.Update.ChangeLog = res.Update.ChangeLog.Base64Decode();
+              appUpdateEnvelope.Update.ChangeLog = appUpdateEnvelope.Update.ChangeLog.Base64Decode();
 
               FileLogger.Log(LogError, $"{Station}:CheckUpdateAvailable UpdateAvailable");
-              Report(GetEnvelopeBase(res.Update, MessageType.RequestUpdateAvailable));
+              Report(GetEnvelopeBase(appUpdateEnvelope.Update, MessageType.RequestUpdateAvailable));
             },
             (Exception ex) =>
             {
