@@ -51,8 +51,7 @@ namespace ElreRo.Hub.Stations
             {
               FileLogger.Log(LogDebug, $"{Station}:CheckUpdateAvailable");
 
-              var result = _webClient.GetAppUpdateInfo();
-              var appUpdateEnvelope = result.JsonDeserialize<AppUpdateEnvelopeModel>();
+              var appUpdateEnvelope = _webClient.GetAppUpdateInfo().JsonDeserialize<AppUpdateEnvelopeModel>();
               if (!IsModelValid(appUpdateEnvelope))
               {
                 FileLogger.Log(LogError, $"{Station}:CheckUpdateAvailable UpdateNotAvailable");
@@ -118,8 +117,7 @@ namespace ElreRo.Hub.Stations
           }
           SetStatus(StationStatus.Starting);
 
-          var result = _webClient.GetAppUpdateInfo();
-          var appUpdateEnvelope = result.JsonDeserialize<AppUpdateEnvelopeModel>();
+          var appUpdateEnvelope = _webClient.GetAppUpdateInfo().JsonDeserialize<AppUpdateEnvelopeModel>();
           if (!IsModelValid(appUpdateEnvelope))
           {
             FileLogger.Log(LogError, $"{Station}:StartRequested AppUpdateEnvelopeModel not valid");
