@@ -180,15 +180,15 @@ namespace ElreRo.Hub.Stations
             key += setupHash[item].ToString();
           }
           
-          var d=EncryptorHelper.Decrypt(model.Token, key).JsonDeserialize<Dictionary<string, string>>();
-          var a = model.Update.JsonSerialize(false).JsonDeserialize<Dictionary<string, string>>();
-          foreach(var kvp in d)
+          var tokenValues=EncryptorHelper.Decrypt(model.Token, key).JsonDeserialize<Dictionary<string, string>>();
+          var updateValues = model.Update.JsonSerialize(false).JsonDeserialize<Dictionary<string, string>>();
+          foreach(var kvp in tokenValues)
           {
-            if(a.ContainsKey(kvp.Key))
+            if(updateValues.ContainsKey(kvp.Key))
             {
-              if(!a[kvp.Key].Equals(kvp.Value))
+              if(!updateValues[kvp.Key].Equals(kvp.Value))
               {
-                throw new Exception($"{Station}:ValidateAppUpdate decryption not valid [{kvp.Key}] {kvp.Value}!={a[kvp.Key]}");
+                throw new Exception($"{Station}:ValidateAppUpdate decryption not valid [{kvp.Key}] {kvp.Value}!={updateValues[kvp.Key]}");
               }
             }
             else
