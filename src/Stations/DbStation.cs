@@ -98,7 +98,7 @@ namespace ElreRo.Hub.Stations
             SetAddRemoveProgramsInfo();
 
             // Zero counts as unset for AppUpdateType and is replaced by the ini value.
-            if(settings.AppUpdateType == 0)
+            if(settings.AppUpdateType == UpdateType.Undefined)
             {
                 settings.AppUpdateType = IniReader.GetAppUpdateType();
             }
