@@ -117,7 +117,7 @@ namespace ElreRo.Hub.Stations
 
         #region ProgressReport
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void ReportProgress(Int32 key, String value);
+        private delegate void ReportProgress(Int32 filesScanned, String currentFile);
 
         /// <summary>
         /// Called from native code on the scan thread, so messages are queued in a synchronized
