@@ -59,13 +59,13 @@ namespace ElreRo.Hub.Stations
         (
         () =>
         {
-          float c = _fileCounter.GetFileCount();
-          float b = _bigFileCounter.getFileCount();
-          var prog = c == 0 ? 0 : 100f * b / c;
+          float total = _fileCounter.GetFileCount();
+          float done = _bigFileCounter.getFileCount();
+          var prog = total == 0 ? 0 : 100f * done / total;
           
           var envelope = GetEnvelopeBase(new BigFileResponse { CurrentFile = _bigFileCounter.GetCurrentFile(), Progress = prog });
           envelope.Type = MessageType.Progress;
-          envelope.Text = $"{b}/{c} _progress:{prog:f5} ";
+          envelope.Text = $"{done}/{total} _progress:{prog:f5} ";
           if (_bw.IsBusy)
           {
             FileLogger.Log(LogDebug, $"{Station}:   {envelope.Text}");
