@@ -131,8 +131,7 @@ namespace ElreRo.Hub.Stations
           );
       }
       FileLogger.Log(LogDebug, $"{Station}:RemoveRequested Finished, removedPAths:{string.Join(Environment.NewLine, response.RemovedPaths)}");
-      var envelopeResp = GetEnvelopeBase(response, MessageType.RemoveBigFilesResponse);
-      Report(envelopeResp);
+      Report(GetEnvelopeBase(response, MessageType.RemoveBigFilesResponse));
     }
 
 
