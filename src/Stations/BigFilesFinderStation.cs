@@ -145,14 +145,14 @@ namespace ElreRo.Hub.Stations
 
     private void _bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
-      var res = _bigFileCounter.GetFiles();
+      var bigFiles = _bigFileCounter.GetFiles();
       if (e.Error != null)
       {
         FileLogger.Log(LogError, $"{Station}:Exception at _bw_DoWork :{e.Error}");
         Report(GetEnvelopeBase($"Exception at _bw_DoWork:{e.Error}", MessageType.Error));
       }
       FileLogger.Log(LogDebug, $"{Station}: status {GetStatus()} to Stoped");
-      SetStatus(StationStatus.Stopped, res);
+      SetStatus(StationStatus.Stopped, bigFiles);
 
     }
     public void Dispose()
