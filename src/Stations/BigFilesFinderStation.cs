@@ -25,7 +25,7 @@ namespace ElreRo.Hub.Stations
 
     public BigFilesFinderStation()
     {
-      FileLogger.Log(LogDebug, $"BigFilesFinderStation contructor!!!!!");
+      FileLogger.Log(LogDebug, "BigFilesFinderStation contructor!!!!!");
       TryCatch.Exec
          (
          () =>
