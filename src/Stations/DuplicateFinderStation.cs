@@ -59,9 +59,9 @@ namespace ElreRo.Hub.Stations
         {
             TryCatch.Exec(() =>
             {
-                float C = _fileCounter.GetFileCount();
-                float c = _duplicatesFinder.getFileCount();
-                _progress = C == 0 ? 0 : (c * 100 / C);
+                float total = _fileCounter.GetFileCount();
+                float done = _duplicatesFinder.getFileCount();
+                _progress = total == 0 ? 0 : (done * 100 / total);
                 _progress = _progress * 0.2f;
                 Envelope responseEnvelope = GetEnvelopeBase(new DuplicatesResponse()
                 {
@@ -69,7 +69,7 @@ namespace ElreRo.Hub.Stations
                     CurrentFile =  _duplicatesFinder.GetCurrentFile()
                 });
                 responseEnvelope.Type = MessageType.OperationProgress;
-                responseEnvelope.Text = $"{c}/{C} _progress:{_progress:f5} ";
+                responseEnvelope.Text = $"{done}/{total} _progress:{_progress:f5} ";
                 Report(responseEnvelope);
             }, null,()=> {
                 if (_bw.IsBusy)
