@@ -218,9 +218,9 @@ namespace ElreRo.Hub.Stations
                     }
                 }
                 FileLogger.Log(LogDebug ,$"{duplicatesResponse.Progress}%   {duplicatesResponse.CurrentFile} ");
-                Envelope o = GetEnvelopeBase(duplicatesResponse);
-                o.Type = MessageType.OperationProgress;
-                Report(o);
+                Envelope envelope = GetEnvelopeBase(duplicatesResponse);
+                envelope.Type = MessageType.OperationProgress;
+                Report(envelope);
                 Task.Delay(250).Wait();
             }
         }
