@@ -345,8 +345,7 @@ namespace ElreRo.Hub.Stations
                 });
             }
             FileLogger.Log(LogDebug , $"{Station}:RemoveRequested Finished, removedPAths:{String.Join(Environment.NewLine , response.RemovedPaths)}");
-            Envelope e = GetEnvelopeBase(response, MessageType.RemoveResponse);
-            Report(e);
+            Report(GetEnvelopeBase(response, MessageType.RemoveResponse));
 
         }
 
