@@ -248,7 +248,7 @@ namespace ElreRo.Hub.Stations
                     Progress = 0f
                 };
                 List<string> currentGroupFiles = new List<string>();
-                Task progorTask = Task.Factory.StartNew(() => ReportProgress(duplicatesResponse, currentGroupFiles));
+                Task progressTask = Task.Factory.StartNew(() => ReportProgress(duplicatesResponse, currentGroupFiles));
                 List<Task> tasks = new List<Task>();
 
                 long currentFileIndex = 0;
