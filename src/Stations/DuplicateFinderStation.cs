@@ -270,8 +270,8 @@ namespace ElreRo.Hub.Stations
                     currentFileIndex += groupe.FilesCount;
                     duplicatesResponse.CurrentFile = groupe.Files.First().FullPath;
                     long Percent = (100 * currentFileIndex) / totalFiles;
-                    float Double = 0.8f * Percent;
-                    duplicatesResponse.Progress = Double + _progress;
+                    float searchProgress = 0.8f * Percent;
+                    duplicatesResponse.Progress = searchProgress + _progress;
                 }
 
                 Task.WhenAll(tasks);
