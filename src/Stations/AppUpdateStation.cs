@@ -51,18 +51,17 @@ namespace ElreRo.Hub.Stations
             {
               FileLogger.Log(LogDebug, $"{Station}:CheckUpdateAvailable");
 
-              var result = _webClient.GetAppUpdateInfo();
-              var res = result.JsonDeserialize<AppUpdateEnvelopeModel>();
-              if (!IsModelValid(res))
+              var appUpdateEnvelope = _webClient.GetAppUpdateInfo().JsonDeserialize<AppUpdateEnvelopeModel>();
+              if (!IsModelValid(appUpdateEnvelope))
               {
                 FileLogger.Log(LogError, $"{Station}:CheckUpdateAvailable UpdateNotAvailable");
                 Report(GetEnvelopeBase(new AppUpdateModel(), MessageType.RequestUpdateAvailable));
                 return;
               }
-              res.Update.ChangeLog = res.Update.ChangeLog.Base64Decode();
+              appUpdateEnvelope.Update.ChangeLog = appUpdateEnvelope.Update.ChangeLog.Base64Decode();
 
               FileLogger.Log(LogError, $"{Station}:CheckUpdateAvailable UpdateAvailable");
-              Report(GetEnvelopeBase(res.Update, MessageType.RequestUpdateAvailable));
+              Report(GetEnvelopeBase(appUpdateEnvelope.Update, MessageType.RequestUpdateAvailable));
             },
             (Exception ex) =>
             {
@@ -118,8 +117,7 @@ namespace ElreRo.Hub.Stations
           }
           SetStatus(StationStatus.Starting);
 
-          var result = _webClient.GetAppUpdateInfo();
-          var appUpdateEnvelope = result.JsonDeserialize<AppUpdateEnvelopeModel>();
+          var appUpdateEnvelope = _webClient.GetAppUpdateInfo().JsonDeserialize<AppUpdateEnvelopeModel>();
           if (!IsModelValid(appUpdateEnvelope))
           {
             FileLogger.Log(LogError, $"{Station}:StartRequested AppUpdateEnvelopeModel not valid");
@@ -182,15 +180,15 @@ namespace ElreRo.Hub.Stations
             key += setupHash[item].ToString();
           }
           
-          var d=EncryptorHelper.Decrypt(model.Token, key).JsonDeserialize<Dictionary<string, string>>();
-          var a = model.Update.JsonSerialize(false).JsonDeserialize<Dictionary<string, string>>();
-          foreach(var kvp in d)
+          var tokenValues=EncryptorHelper.Decrypt(model.Token, key).JsonDeserialize<Dictionary<string, string>>();
+          var updateValues = model.Update.JsonSerialize(false).JsonDeserialize<Dictionary<string, string>>();
+          foreach(var kvp in tokenValues)
           {
-            if(a.ContainsKey(kvp.Key))
+            if(updateValues.ContainsKey(kvp.Key))
             {
-              if(!a[kvp.Key].Equals(kvp.Value))
+              if(!updateValues[kvp.Key].Equals(kvp.Value))
               {
-                throw new Exception($"{Station}:ValidateAppUpdate decryption not valid [{kvp.Key}] {kvp.Value}!={a[kvp.Key]}");
+                throw new Exception($"{Station}:ValidateAppUpdate decryption not valid [{kvp.Key}] {kvp.Value}!={updateValues[kvp.Key]}");
               }
             }
             else

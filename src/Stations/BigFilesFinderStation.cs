@@ -25,7 +25,7 @@ namespace ElreRo.Hub.Stations
 
     public BigFilesFinderStation()
     {
-      FileLogger.Log(LogDebug, $"BigFilesFinderStation contructor!!!!!");
+      FileLogger.Log(LogDebug, "BigFilesFinderStation contructor!!!!!");
       TryCatch.Exec
          (
          () =>
@@ -59,13 +59,13 @@ namespace ElreRo.Hub.Stations
         (
         () =>
         {
-          float c = _fileCounter.GetFileCount();
-          float b = _bigFileCounter.getFileCount();
-          var prog = c == 0 ? 0 : 100f * b / c;
+          float total = _fileCounter.GetFileCount();
+          float done = _bigFileCounter.getFileCount();
+          var prog = total == 0 ? 0 : 100f * done / total;
           
           var envelope = GetEnvelopeBase(new BigFileResponse { CurrentFile = _bigFileCounter.GetCurrentFile(), Progress = prog });
           envelope.Type = MessageType.Progress;
-          envelope.Text = $"{b}/{c} _progress:{prog:f5} ";
+          envelope.Text = $"{done}/{total} _progress:{prog:f5} ";
           if (_bw.IsBusy)
           {
             FileLogger.Log(LogDebug, $"{Station}:   {envelope.Text}");
@@ -131,8 +131,7 @@ namespace ElreRo.Hub.Stations
           );
       }
       FileLogger.Log(LogDebug, $"{Station}:RemoveRequested Finished, removedPAths:{string.Join(Environment.NewLine, response.RemovedPaths)}");
-      var envelopeResp = GetEnvelopeBase(response, MessageType.RemoveBigFilesResponse);
-      Report(envelopeResp);
+      Report(GetEnvelopeBase(response, MessageType.RemoveBigFilesResponse));
     }
 
 
@@ -146,14 +145,14 @@ namespace ElreRo.Hub.Stations
 
     private void _bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
-      var res = _bigFileCounter.GetFiles();
+      var bigFiles = _bigFileCounter.GetFiles();
       if (e.Error != null)
       {
         FileLogger.Log(LogError, $"{Station}:Exception at _bw_DoWork :{e.Error}");
         Report(GetEnvelopeBase($"Exception at _bw_DoWork:{e.Error}", MessageType.Error));
       }
       FileLogger.Log(LogDebug, $"{Station}: status {GetStatus()} to Stoped");
-      SetStatus(StationStatus.Stopped, res);
+      SetStatus(StationStatus.Stopped, bigFiles);
 
     }
     public void Dispose()

@@ -59,9 +59,9 @@ namespace ElreRo.Hub.Stations
         {
             TryCatch.Exec(() =>
             {
-                float C = _fileCounter.GetFileCount();
-                float c = _duplicatesFinder.getFileCount();
-                _progress = C == 0 ? 0 : (c * 100 / C);
+                float total = _fileCounter.GetFileCount();
+                float done = _duplicatesFinder.getFileCount();
+                _progress = total == 0 ? 0 : (done * 100 / total);
                 _progress = _progress * 0.2f;
                 Envelope responseEnvelope = GetEnvelopeBase(new DuplicatesResponse()
                 {
@@ -69,7 +69,7 @@ namespace ElreRo.Hub.Stations
                     CurrentFile =  _duplicatesFinder.GetCurrentFile()
                 });
                 responseEnvelope.Type = MessageType.OperationProgress;
-                responseEnvelope.Text = $"{c}/{C} _progress:{_progress:f5} ";
+                responseEnvelope.Text = $"{done}/{total} _progress:{_progress:f5} ";
                 Report(responseEnvelope);
             }, null,()=> {
                 if (_bw.IsBusy)
@@ -218,9 +218,9 @@ namespace ElreRo.Hub.Stations
                     }
                 }
                 FileLogger.Log(LogDebug ,$"{duplicatesResponse.Progress}%   {duplicatesResponse.CurrentFile} ");
-                Envelope o = GetEnvelopeBase(duplicatesResponse);
-                o.Type = MessageType.OperationProgress;
-                Report(o);
+                Envelope envelope = GetEnvelopeBase(duplicatesResponse);
+                envelope.Type = MessageType.OperationProgress;
+                Report(envelope);
                 Task.Delay(250).Wait();
             }
         }
@@ -248,7 +248,7 @@ namespace ElreRo.Hub.Stations
                     Progress = 0f
                 };
                 List<string> currentGroupFiles = new List<string>();
-                Task progorTask = Task.Factory.StartNew(() => ReportProgress(duplicatesResponse, currentGroupFiles));
+                Task progressTask = Task.Factory.StartNew(() => ReportProgress(duplicatesResponse, currentGroupFiles));
                 List<Task> tasks = new List<Task>();
 
                 long currentFileIndex = 0;
@@ -270,8 +270,8 @@ namespace ElreRo.Hub.Stations
                     currentFileIndex += groupe.FilesCount;
                     duplicatesResponse.CurrentFile = groupe.Files.First().FullPath;
                     long Percent = (100 * currentFileIndex) / totalFiles;
-                    float Double = 0.8f * Percent;
-                    duplicatesResponse.Progress = Double + _progress;
+                    float searchProgress = 0.8f * Percent;
+                    duplicatesResponse.Progress = searchProgress + _progress;
                 }
 
                 Task.WhenAll(tasks);
@@ -345,8 +345,7 @@ namespace ElreRo.Hub.Stations
                 });
             }
             FileLogger.Log(LogDebug , $"{Station}:RemoveRequested Finished, removedPAths:{String.Join(Environment.NewLine , response.RemovedPaths)}");
-            Envelope e = GetEnvelopeBase(response, MessageType.RemoveResponse);
-            Report(e);
+            Report(GetEnvelopeBase(response, MessageType.RemoveResponse));
 
         }
 

@@ -163,8 +163,7 @@ namespace ElreRo.Hub.Stations
       {
 
          EngineInfoResponse engineInfoResponse = new EngineInfoResponse();
-         EngineGetter eg = new EngineGetter();
-         engineInfoResponse.EngineInfo = eg.Engine;
+         engineInfoResponse.EngineInfo = new EngineGetter().Engine;
          engineInfoResponse.History    = DbClient.Instance.GetHistory();
 
          return engineInfoResponse;
@@ -390,12 +389,12 @@ namespace ElreRo.Hub.Stations
                // the timer is still restarted in the finally block if the worker is busy.
                if (_installingUpdates || GetStatus() == StationStatus.Stopped)
                   return;
-               float progress, speed;
+               float progress, downloaded;
                try
                {
                   EngineTask   task    = EngineServer.StartTask(new EngineTask { Type = EngineTaskType.UpdateProgress });
                   progress = (float)task.Result1;
-                  speed    = (float)task.Result0;
+                  downloaded = (float)task.Result0;
 
                }
                catch
@@ -408,7 +407,7 @@ namespace ElreRo.Hub.Stations
                if (_updateProgressQueue.Count() > 0)
                   _updateProgressQueue.TryPeek(out lastReport);
 
-               UpdateProgressResponse pr = new UpdateProgressResponse(lastReport, progress: progress, speed);
+               UpdateProgressResponse pr = new UpdateProgressResponse(lastReport, progress: progress, downloaded);
                _updateProgressQueue.Enqueue(pr);
                // The reported speed is the average across the queued samples, not the engine's
                // instant value.
@@ -457,9 +456,9 @@ namespace ElreRo.Hub.Stations
          _updateProgressQueue.TryPeek(out first);
          if (_updateProgressQueue.Count > 0)
          {
-            UpdateProgressResponse r2 =  _updateProgressQueue.Last();
-            float deltaSize = r2.Downloaded - first.Downloaded;
-            TimeSpan deltaTime = r2.DateTime - first.DateTime;
+            UpdateProgressResponse last =  _updateProgressQueue.Last();
+            float deltaSize = last.Downloaded - first.Downloaded;
+            TimeSpan deltaTime = last.DateTime - first.DateTime;
             return deltaSize / (float) deltaTime.TotalSeconds;
          }
          return 0;
