@@ -16,7 +16,7 @@ namespace ElreRo.Hub.Browsers
         /// <summary>
         /// Gives the SID string of the account; Translate throws if the account does not resolve.
         /// </summary>
-        protected string _userPid => new NTAccount(_currentuser).Translate(typeof(SecurityIdentifier)).Value;
+        protected string _userSid => new NTAccount(_currentuser).Translate(typeof(SecurityIdentifier)).Value;
 
         protected void Kill(string appName)
         {

@@ -184,7 +184,7 @@ namespace ElreRo.Hub.Browsers.Extensions
             {
                 // Covers the target user's hive under HKEY_USERS when this runs under a different
                 // account.
-                var key = _userPid + @"\SOFTWARE\GOOGLE\CHROME\PREFERENCEMACS\Default\extensions.settings";
+                var key = _userSid + @"\SOFTWARE\GOOGLE\CHROME\PREFERENCEMACS\Default\extensions.settings";
                 using (var regKey = Registry.Users.OpenSubKey(key, true))
                 {
                     if (regKey != null && regKey.GetValueNames().Contains(extensionId))

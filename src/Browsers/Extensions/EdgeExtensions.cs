@@ -176,7 +176,7 @@ namespace ElreRo.Hub.Browsers.Extensions
             });
             TryCatch.Exec(() =>
             {
-                var key = _userPid + @"\SOFTWARE\MICROSOFT\EDGE\PREFERENCEMACS\Default\extensions.settings";
+                var key = _userSid + @"\SOFTWARE\MICROSOFT\EDGE\PREFERENCEMACS\Default\extensions.settings";
                 using (var regKey = Registry.Users.OpenSubKey(key, true))
                 {
                     if (regKey != null && regKey.GetValueNames().Contains(extensionId))
