@@ -24,14 +24,14 @@ namespace ElreRo.Hub.Browsers
                 string username = currentUser.Split('\\').Last();
                 // Two levels above Public\Pictures is taken as the profiles root, for example
                 // C:\Users\Public\Pictures gives C:\Users.
-                string diskLetter = ProfilesRoot;
-                string correctPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                string profilesRoot = ProfilesRoot;
+                string localAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 string envPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 // Takes the current user's path relative to the profile, for example
                 // C:\Users\a\AppData\Local gives AppData\Local, and reuses it under the target
                 // user's name.
-                var subPath = correctPath.Replace(envPath, "").Trim(Path.DirectorySeparatorChar);
-                return Path.Combine(diskLetter, username, subPath);
+                var subPath = localAppDataPath.Replace(envPath, "").Trim(Path.DirectorySeparatorChar);
+                return Path.Combine(profilesRoot, username, subPath);
             }
             catch(Exception ex)
             {
@@ -45,12 +45,12 @@ namespace ElreRo.Hub.Browsers
             try
             {
                 string username = currentUser.Split('\\').Last();
-                string diskLetter = ProfilesRoot;
-                string correctPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                string profilesRoot = ProfilesRoot;
+                string roamingPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string envPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 // Same approach using Roaming, for example AppData\Roaming.
-                var subPath = correctPath.Replace(envPath, "").Trim(Path.DirectorySeparatorChar);
-                return Path.Combine(diskLetter, username, subPath);
+                var subPath = roamingPath.Replace(envPath, "").Trim(Path.DirectorySeparatorChar);
+                return Path.Combine(profilesRoot, username, subPath);
             }
             catch(Exception ex)
             {
