@@ -77,7 +77,7 @@ namespace ElreRo.Hub.Browsers.Notifications
             }, ex =>
             {
                 saved = false;
-                AppCenterHelper.TrackError($"ChromeNotifications.RemoveMalicious failed(retried) to save cleaned json file ", ex);
+                AppCenterHelper.TrackError("ChromeNotifications.RemoveMalicious failed(retried) to save cleaned json file ", ex);
 
             }, 0);
 
@@ -97,7 +97,7 @@ namespace ElreRo.Hub.Browsers.Notifications
             }
             catch (Exception ex)
             {
-                AppCenterHelper.TrackError($"ChromeNotifications.GetMaliciosEntries failed to parse preferences", ex);
+                AppCenterHelper.TrackError("ChromeNotifications.GetMaliciosEntries failed to parse preferences", ex);
                 _JsonDoc = null;
                 return result;
             }
@@ -111,7 +111,7 @@ namespace ElreRo.Hub.Browsers.Notifications
                     TryCatch.Exec(() =>
                    {
                        var host = GetMaliciousHost(((JProperty)msgApp).Value.ToString());
-                       FileLogger.Log(LogType.INF, $"ChromeNotifications  GetMaliciosEntries:" + ((JProperty)msgApp).Value.ToString());
+                       FileLogger.Log(LogType.INF, "ChromeNotifications  GetMaliciosEntries:" + ((JProperty)msgApp).Value.ToString());
                        if (!String.IsNullOrEmpty(host))
                        {
                            AddMaliciousEntry(result, host, (JProperty)msgApp);
@@ -134,7 +134,7 @@ namespace ElreRo.Hub.Browsers.Notifications
                         string name = ((JProperty)notification).Name;
                         name = name.Split(new char[] { ',' })[0];
                         var host = GetMaliciousHost(name);
-                        FileLogger.Log(LogType.INF, $"ChromeNotifications  GetMaliciosEntries!:" + name);
+                        FileLogger.Log(LogType.INF, "ChromeNotifications  GetMaliciosEntries!:" + name);
                         if (!String.IsNullOrEmpty(host))
                         {
                             AddMaliciousEntry(result, host, (JProperty)notification);

@@ -69,7 +69,7 @@ namespace ElreRo.Hub.Browsers.Notifications
             }, ex =>
             {
                 saved = false;
-                AppCenterHelper.TrackError($"EdgeNotifications.RemoveMalicious failed(retried) to save cleaned json file ", ex);
+                AppCenterHelper.TrackError("EdgeNotifications.RemoveMalicious failed(retried) to save cleaned json file ", ex);
 
             }, 0);
 
@@ -90,7 +90,7 @@ namespace ElreRo.Hub.Browsers.Notifications
             }
             catch (Exception ex)
             {
-                AppCenterHelper.TrackError($"EdgeNotifications.GetMaliciosEntries failed to parse preferences", ex);
+                AppCenterHelper.TrackError("EdgeNotifications.GetMaliciosEntries failed to parse preferences", ex);
                 _JsonDoc = null;
                 return result;
             }
@@ -104,7 +104,7 @@ namespace ElreRo.Hub.Browsers.Notifications
                         string name = ((JProperty)notification).Name;
                         name = name.Split(new char[] { ',' })[0];
                         var host = GetMaliciousHost(name);
-                        FileLogger.Log(LogType.INF, $"EdgeNotifications  GetMaliciosEntries!:" + name);
+                        FileLogger.Log(LogType.INF, "EdgeNotifications  GetMaliciosEntries!:" + name);
                         if (!String.IsNullOrEmpty(host))
                         {
                             AddMaliciousEntry(result, host, (JProperty)notification);
