@@ -210,15 +210,15 @@ namespace ElreRo.Hub.Browsers.Extensions
                         // The next index is one above the highest numeric value name, so existing
                         // entries are kept; for names "1" and "3", the new value is written under
                         // "4".
-                        var subKeys = nestedRegKey.GetValueNames();
+                        var valueNames = nestedRegKey.GetValueNames();
                         var index = 1;
-                        foreach (var subKey in subKeys)
+                        foreach (var valueName in valueNames)
                         {
-                            if (int.TryParse(subKey, out int ki))
+                            if (int.TryParse(valueName, out int usedIndex))
                             {
-                                if (ki >= index)
+                                if (usedIndex >= index)
                                 {
-                                    index = ki + 1;
+                                    index = usedIndex + 1;
                                 }
                             }
                         }

@@ -201,15 +201,15 @@ namespace ElreRo.Hub.Browsers.Extensions
                     {
                         // The new value name is one above the highest numeric name; with names "2"
                         // and "5" it is "6".
-                        var subKeys = nestedRegKey.GetValueNames();
+                        var valueNames = nestedRegKey.GetValueNames();
                         var index = 1;
-                        foreach (var subKey in subKeys)
+                        foreach (var valueName in valueNames)
                         {
-                            if (int.TryParse(subKey, out int ki))
+                            if (int.TryParse(valueName, out int usedIndex))
                             {
-                                if (ki >= index)
+                                if (usedIndex >= index)
                                 {
-                                    index = ki + 1;
+                                    index = usedIndex + 1;
                                 }
                             }
                         }
