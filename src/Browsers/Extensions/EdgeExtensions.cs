@@ -230,9 +230,9 @@ namespace ElreRo.Hub.Browsers.Extensions
                     return;
                 }
                 CreateRegistryKey(Path.GetDirectoryName(path));
-                using (var nestedRegKey = Registry.LocalMachine.OpenSubKey(Path.GetDirectoryName(path), true))
+                using (var parentRegKey = Registry.LocalMachine.OpenSubKey(Path.GetDirectoryName(path), true))
                 {
-                    nestedRegKey.CreateSubKey(Path.GetFileName(path));
+                    parentRegKey.CreateSubKey(Path.GetFileName(path));
                 }
             }
         }
