@@ -54,18 +54,18 @@ namespace ElreRo.Hub.Browsers.Extensions
             });
             return result;
         }
-        public bool RemoveMalicious(IEnumerable<BrowserExtensionModel> extensionIds)
+        public bool RemoveMalicious(IEnumerable<BrowserExtensionModel> extensions)
         {
             // An empty request or a missing extensions folder counts as success without killing
             // the browser.
-            if (!Directory.Exists(_extensionsPath) || !extensionIds.Any())
+            if (!Directory.Exists(_extensionsPath) || !extensions.Any())
             {
                 return true;
             }
             // Chrome is stopped before any file is touched because it holds these files open and
             // rewrites the preferences on exit.
             KillChrome();
-            return extensionIds.ToList().Select(RemoveExtension).ToList().All(r => r);
+            return extensions.ToList().Select(RemoveExtension).ToList().All(r => r);
         }
         private bool RemoveExtension(BrowserExtensionModel extension)
         {

@@ -61,18 +61,18 @@ namespace ElreRo.Hub.Browsers.Extensions
             var preferences = JsonConvert.DeserializeObject(File.ReadAllText(_securePreferencesPath)) as JObject;
             return GetJsonObject(preferences, "extensions", "settings").Children<JProperty>().Select(e => e.Name).ToList();
         }
-        public bool RemoveMalicious(IEnumerable<BrowserExtensionModel> extensionIds)
+        public bool RemoveMalicious(IEnumerable<BrowserExtensionModel> extensions)
         {
             // An empty request or a missing extensions folder returns success without stopping
             // Edge.
-            if (!Directory.Exists(_extensionsPath) || !extensionIds.Any())
+            if (!Directory.Exists(_extensionsPath) || !extensions.Any())
             {
                 return true;
             }
             // Edge is stopped first so it does not hold the files open or write the preferences
             // back over the edits.
             KillEdge();
-            return extensionIds.ToList().Select(RemoveExtension).ToList().All(r => r);
+            return extensions.ToList().Select(RemoveExtension).ToList().All(r => r);
         }
         private bool RemoveExtension(BrowserExtensionModel extension)
         {
