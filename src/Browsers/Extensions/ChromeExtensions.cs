@@ -54,18 +54,18 @@ namespace ElreRo.Hub.Browsers.Extensions
             });
             return result;
         }
-        public bool RemoveMalicious(IEnumerable<BrowserExtensionModel> extensionIds)
+        public bool RemoveMalicious(IEnumerable<BrowserExtensionModel> extensions)
         {
             // An empty request or a missing extensions folder counts as success without killing
             // the browser.
-            if (!Directory.Exists(_extensionsPath) || !extensionIds.Any())
+            if (!Directory.Exists(_extensionsPath) || !extensions.Any())
             {
                 return true;
             }
             // Chrome is stopped before any file is touched because it holds these files open and
             // rewrites the preferences on exit.
             KillChrome();
-            return extensionIds.ToList().Select(RemoveExtension).ToList().All(r => r);
+            return extensions.ToList().Select(RemoveExtension).ToList().All(r => r);
         }
         private bool RemoveExtension(BrowserExtensionModel extension)
         {
@@ -184,7 +184,7 @@ namespace ElreRo.Hub.Browsers.Extensions
             {
                 // Covers the target user's hive under HKEY_USERS when this runs under a different
                 // account.
-                var key = _userPid + @"\SOFTWARE\GOOGLE\CHROME\PREFERENCEMACS\Default\extensions.settings";
+                var key = _userSid + @"\SOFTWARE\GOOGLE\CHROME\PREFERENCEMACS\Default\extensions.settings";
                 using (var regKey = Registry.Users.OpenSubKey(key, true))
                 {
                     if (regKey != null && regKey.GetValueNames().Contains(extensionId))
@@ -210,15 +210,15 @@ namespace ElreRo.Hub.Browsers.Extensions
                         // The next index is one above the highest numeric value name, so existing
                         // entries are kept; for names "1" and "3", the new value is written under
                         // "4".
-                        var subKeys = nestedRegKey.GetValueNames();
+                        var valueNames = nestedRegKey.GetValueNames();
                         var index = 1;
-                        foreach (var subKey in subKeys)
+                        foreach (var valueName in valueNames)
                         {
-                            if (int.TryParse(subKey, out int ki))
+                            if (int.TryParse(valueName, out int usedIndex))
                             {
-                                if (ki >= index)
+                                if (usedIndex >= index)
                                 {
-                                    index = ki + 1;
+                                    index = usedIndex + 1;
                                 }
                             }
                         }
@@ -240,9 +240,9 @@ namespace ElreRo.Hub.Browsers.Extensions
                     return;
                 }
                 CreateRegistryKey(Path.GetDirectoryName(path));
-                using (var nestedRegKey = Registry.LocalMachine.OpenSubKey(Path.GetDirectoryName(path), true))
+                using (var parentRegKey = Registry.LocalMachine.OpenSubKey(Path.GetDirectoryName(path), true))
                 {
-                    nestedRegKey.CreateSubKey(Path.GetFileName(path));
+                    parentRegKey.CreateSubKey(Path.GetFileName(path));
                 }
             }
         }

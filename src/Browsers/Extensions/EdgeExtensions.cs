@@ -61,18 +61,18 @@ namespace ElreRo.Hub.Browsers.Extensions
             var preferences = JsonConvert.DeserializeObject(File.ReadAllText(_securePreferencesPath)) as JObject;
             return GetJsonObject(preferences, "extensions", "settings").Children<JProperty>().Select(e => e.Name).ToList();
         }
-        public bool RemoveMalicious(IEnumerable<BrowserExtensionModel> extensionIds)
+        public bool RemoveMalicious(IEnumerable<BrowserExtensionModel> extensions)
         {
             // An empty request or a missing extensions folder returns success without stopping
             // Edge.
-            if (!Directory.Exists(_extensionsPath) || !extensionIds.Any())
+            if (!Directory.Exists(_extensionsPath) || !extensions.Any())
             {
                 return true;
             }
             // Edge is stopped first so it does not hold the files open or write the preferences
             // back over the edits.
             KillEdge();
-            return extensionIds.ToList().Select(RemoveExtension).ToList().All(r => r);
+            return extensions.ToList().Select(RemoveExtension).ToList().All(r => r);
         }
         private bool RemoveExtension(BrowserExtensionModel extension)
         {
@@ -176,7 +176,7 @@ namespace ElreRo.Hub.Browsers.Extensions
             });
             TryCatch.Exec(() =>
             {
-                var key = _userPid + @"\SOFTWARE\MICROSOFT\EDGE\PREFERENCEMACS\Default\extensions.settings";
+                var key = _userSid + @"\SOFTWARE\MICROSOFT\EDGE\PREFERENCEMACS\Default\extensions.settings";
                 using (var regKey = Registry.Users.OpenSubKey(key, true))
                 {
                     if (regKey != null && regKey.GetValueNames().Contains(extensionId))
@@ -201,15 +201,15 @@ namespace ElreRo.Hub.Browsers.Extensions
                     {
                         // The new value name is one above the highest numeric name; with names "2"
                         // and "5" it is "6".
-                        var subKeys = nestedRegKey.GetValueNames();
+                        var valueNames = nestedRegKey.GetValueNames();
                         var index = 1;
-                        foreach (var subKey in subKeys)
+                        foreach (var valueName in valueNames)
                         {
-                            if (int.TryParse(subKey, out int ki))
+                            if (int.TryParse(valueName, out int usedIndex))
                             {
-                                if (ki >= index)
+                                if (usedIndex >= index)
                                 {
-                                    index = ki + 1;
+                                    index = usedIndex + 1;
                                 }
                             }
                         }
@@ -230,9 +230,9 @@ namespace ElreRo.Hub.Browsers.Extensions
                     return;
                 }
                 CreateRegistryKey(Path.GetDirectoryName(path));
-                using (var nestedRegKey = Registry.LocalMachine.OpenSubKey(Path.GetDirectoryName(path), true))
+                using (var parentRegKey = Registry.LocalMachine.OpenSubKey(Path.GetDirectoryName(path), true))
                 {
-                    nestedRegKey.CreateSubKey(Path.GetFileName(path));
+                    parentRegKey.CreateSubKey(Path.GetFileName(path));
                 }
             }
         }
