@@ -59,6 +59,3 @@ namespace ElreRo.Common
         }
     }
 }
-namespace ElreRo.Common.Logs
-{
-}
