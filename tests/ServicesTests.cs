@@ -63,7 +63,7 @@ public class ServicesTests
     readonly Hub _hub = Hub.Instance;
     static readonly Version Current = Version.Parse(SystemData.GetAppVersion());
     static readonly string Package = Constants.BasePath + "AppUpdate.zip";
-    const string Listed = "aaaabbbbccccddddeeeeffffgggghhhh", Listed2 = "ppppoooonnnnmmmmllllkkkkjjjjiiii", Unlisted = "unlistedunlistedunlistedunlisted";
+    const string Listed = "aaaabbbbccccddddeeeeffffgggghhhh", OtherListed = "ppppoooonnnnmmmmllllkkkkjjjjiiii", Unlisted = "unlistedunlistedunlistedunlisted";
 
     static void Settings(Action<SettingsModel> change)
     {
@@ -272,9 +272,9 @@ public class ServicesTests
     {
         var profile = Profile(out var home, browser);
         var file = Path.Combine(profile, browser == "Chrome" ? "Preferences" : browser == "Edge" ? "Secure Preferences" : "permissions.sqlite");
-        Func<bool> present = () => File.ReadAllText(file).Contains(browser == "Edge" ? Listed2 : "push-spam");
+        Func<bool> present = () => File.ReadAllText(file).Contains(browser == "Edge" ? OtherListed : "push-spam");
         if (browser == "Edge")
-            Extensions(profile, Listed2);
+            Extensions(profile, OtherListed);
         if (browser == "Chrome")
             File.WriteAllText(file, "{'profile':{'content_settings':{'exceptions':{'notifications':{'https://push-spam.example:443,*':{},'https://fine.example:443,*':{}}}}}}");
         if (browser == "Firefox")
@@ -301,11 +301,11 @@ public class ServicesTests
     {
         var profile = Profile(out var home, "Chrome");
         Assert.Empty(Scan(home));
-        Extensions(profile, Listed, Listed2);
+        Extensions(profile, Listed, OtherListed);
         var found = Scan(home);
         CleanUp(home, new ScanedItem[0]);
         // Envelopes are handled in order: once the second request is done, so is the first.
-        CleanUp(home, found.Where(i => i.FileName == Listed2), () => File.ReadAllText(Path.Combine(profile, "Secure Preferences")) is var p && p.Contains(Listed) && !p.Contains(Listed2));
+        CleanUp(home, found.Where(i => i.FileName == OtherListed), () => File.ReadAllText(Path.Combine(profile, "Secure Preferences")) is var p && p.Contains(Listed) && !p.Contains(OtherListed));
         Assert.Equal(Listed, Assert.Single(Scan(home)).FileName);
     }
 }
