@@ -12,7 +12,7 @@ namespace ElreRo.Hub
 {
     /// <summary>
     /// Builds the named-pipe hosts and the duplex clients that connect to them. Subclasses supply
-    /// the base address (a23r) and the endpoint name (ryp9).
+    /// the base address and the endpoint name.
     /// </summary>
     abstract public class ComunicatorInitializerBase
     {
@@ -23,21 +23,21 @@ namespace ElreRo.Hub
         /// reads it, so calling that first throws a NullReferenceException.
         /// </summary>
         InstanceContext _context;
-        abstract protected string a23r();
+        abstract protected string BaseAddress();
 
-        abstract protected string ryp9();
+        abstract protected string EndpointName();
 
         /// <summary>
-        /// The base address: a23r() on Windows; elsewhere, with no duplex net pipes, the same
+        /// The base address: BaseAddress() on Windows; elsewhere, with no duplex net pipes, the same
         /// address over net.tcp on loopback (reachable from this machine only, as the pipes are)
         /// and the port that App.config gives this initializer.
         /// </summary>
         string Address()
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                return a23r();
+                return BaseAddress();
             var port = int.Parse(System.Configuration.ConfigurationManager.AppSettings[GetType().Name + "Port"]);
-            return new UriBuilder(a23r()) { Scheme = "net.tcp", Host = IPAddress.Loopback.ToString(), Port = port }.Uri.ToString().TrimEnd('/');
+            return new UriBuilder(BaseAddress()) { Scheme = "net.tcp", Host = IPAddress.Loopback.ToString(), Port = port }.Uri.ToString().TrimEnd('/');
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace ElreRo.Hub
                 _context = new InstanceContext(client);
                 // The client address is base + "/" + endpoint name, the same pair InitServerHost
                 // registers, so the two sides meet on the same pipe.
-                var channelFactory = new DuplexChannelFactory<ISsServer>(_context, GetPipe(), new EndpointAddress(Address() + "/" + ryp9()));
+                var channelFactory = new DuplexChannelFactory<ISsServer>(_context, GetPipe(), new EndpointAddress(Address() + "/" + EndpointName()));
                 server = channelFactory.CreateChannel();
                 try
                 {
@@ -81,7 +81,7 @@ namespace ElreRo.Hub
             TryCatch.Exec(() =>
             {
                 _context = new InstanceContext(client);
-                var channelFactory = new DuplexChannelFactory<ISgServer>(_context, GetPipe(), new EndpointAddress(Address() + "/" + ryp9()));
+                var channelFactory = new DuplexChannelFactory<ISgServer>(_context, GetPipe(), new EndpointAddress(Address() + "/" + EndpointName()));
                 server = channelFactory.CreateChannel();
                 try
                 {
@@ -121,7 +121,7 @@ namespace ElreRo.Hub
                 ServiceHost serviceHost = new ServiceHost(service, new[] { new Uri(Address()) });
 
                 // Add a service endpoint to the service host.
-                serviceHost.AddServiceEndpoint(typeof(T), GetPipe(), ryp9());
+                serviceHost.AddServiceEndpoint(typeof(T), GetPipe(), EndpointName());
 
 
                 // These handlers only log the host's lifecycle events and do not affect it.
@@ -172,7 +172,7 @@ namespace ElreRo.Hub
                 ServiceHost serviceHost = new ServiceHost(type, new[] { new Uri(Address()) });
 
                 // Add a service endpoint to the service host.
-                serviceHost.AddServiceEndpoint(type, GetPipe(), ryp9());
+                serviceHost.AddServiceEndpoint(type, GetPipe(), EndpointName());
 
                 // Open the service host to start listening for messages.
                 serviceHost.Open();

@@ -7,7 +7,7 @@ namespace ElreRo.Hub.Comunication
 {
     public class SsComunicatorInitializer : ComunicatorInitializerBase
     {
-        protected override string a23r()
+        protected override string BaseAddress()
         {
             return
             new List<int> {110,101,116,46,112,105,112,101,58,47,47,108,111,99,97,108,104,111,115,116,47,53,111,100,66,115,78,71,105,101,114,57,89,110,112,110,115,48,52,99,86,57,100,53,81,81,97,65,113,82,99,55,84,117,69,65,49,99,89,89,79,118,48,72,113,82,56,66
@@ -15,7 +15,7 @@ namespace ElreRo.Hub.Comunication
         }
 
 
-        protected override string ryp9()
+        protected override string EndpointName()
         {
             var resultBuilder = new StringBuilder();
             var end = 91;
