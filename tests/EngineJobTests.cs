@@ -129,7 +129,7 @@ public class EngineJobTests
         DbClient.Instance.SaveSettings(settings);
     }
 
-    /// <summary>The station reports Ready just before its worker ends, and drops a request that comes while the worker is busy.</summary>
+    /// <summary>The station reports Ready just before its worker ends, and queues a request that comes while the worker is busy.</summary>
     Envelope QuarantineReady()
     {
         var ready = _hub.WaitFor(e => e.Sender == Station.Quarantine && e.StationStatus == StationStatus.Ready && e.Type == MessageType.RequestStationStatus);
