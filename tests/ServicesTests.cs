@@ -135,7 +135,7 @@ public class ServicesTests
     public void AppUpdateDownloadCancelledPartWay()
     {
         File.Delete(Package);
-        using (var web = new WebServices(new Version(Current.Major + 1, 0), 64 << 20))
+        using (var web = new WebServices(new Version(Current.Major + 1, 0), 256 << 20))
         {
             Hub.Send(Station.Updater, MessageType.StartRequest, new AppUpdateModel());
             FromUpdater(MessageType.Progress);
